@@ -160,7 +160,9 @@ public sealed class LogTailService : IDisposable
                 // partial line again.
                 reader.AdvanceTo(buffer.Start, buffer.End);
 
-                if (result.IsCompleted) break;
+                // At the end of the file an unfinished line has been read from the stream but not
+                // returned; stepping back over it lets the next call read it again once complete.
+                if (result.IsCompleted) { stream.Seek(-buffer.Length, SeekOrigin.Current); break; }
             }
         }
         finally
