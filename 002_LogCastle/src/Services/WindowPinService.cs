@@ -314,7 +314,7 @@ public sealed class WindowPinService : IDisposable
         if (id is null || profile is null || !id.HasIdentity) return;
 
         // Active server is the currently-selected tab's header.
-        var tc = (_window.FindName("MainTabControl") as TabControl)?.SelectedItem as TabItem;
+        var tc = (_window.FindName("tabControl") as TabControl)?.SelectedItem as TabItem;
         var serverName = tc?.Header as string;
         if (string.IsNullOrEmpty(serverName)) return;
 

@@ -69,6 +69,7 @@ public static class ChatCardViewInlineBuilder
             ToolTip = tip,
         };
         icon.SetResourceReference(Control.ForegroundProperty, "MaterialDesignBody");
+        icon.ContextMenu = ChatRenderer.BuildTranslationMenu(originalBody, userName);
         return icon;
     }
 
