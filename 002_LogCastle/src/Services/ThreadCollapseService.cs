@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using LogCastle.Models;
+using LogCastle.ViewModels;
 using LogCastle.Views;
 
 namespace LogCastle.Services;

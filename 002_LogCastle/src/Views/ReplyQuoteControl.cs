@@ -5,6 +5,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using LogCastle.Models;
 using LogCastle.Services;
+using LogCastle.ViewModels;
 using MaterialDesignThemes.Wpf;
 
 namespace LogCastle.Views;
