@@ -171,6 +171,8 @@ public static partial class ChatRenderer
             uc.Opacity = 0;
             uc.Loaded += (_, _) =>
             {
+                // Stopped animations fall back to the base values, so those must be the end values.
+                slideIn.X = 0; uc.Opacity = 1;
                 var slideAnim = new DoubleAnimation(-16, 0, TimeSpan.FromMilliseconds(220)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }, FillBehavior = FillBehavior.Stop };
                 var fadeAnim = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)) { FillBehavior = FillBehavior.Stop };
                 slideIn.BeginAnimation(TranslateTransform.XProperty, slideAnim);
@@ -419,6 +421,8 @@ public static partial class ChatRenderer
                 {
                     FillBehavior = FillBehavior.Stop
                 };
+                // The stopped fade falls back to the base opacity, so that must be the end value.
+                uc.Opacity = 1;
                 uc.BeginAnimation(UIElement.OpacityProperty, anim);
             };
         }

@@ -199,7 +199,7 @@ namespace LogCastle.Views
  {
  if (data.AnimateIn)
  {
- Opacity = 0;
+ // The fade starts from 0 by itself; a stopped fade falls back to the base opacity, which must stay 1.
  BeginAnimation(UIElement.OpacityProperty,
  new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(200)) { FillBehavior = FillBehavior.Stop });
  }
