@@ -45,7 +45,7 @@ public sealed class TabWiringService
         if (uc.FindName("btnTabRefresh") is Button refresh)
             refresh.Click += (_, _) => Reload(uid, uc);
         if (uc.FindName("btnTabJump") is Button jump)
-            jump.Click += (_, _) => JumpToLatestDms(uc);
+            jump.Click += (_, _) => MainWin.GetLogSearch().JumpToDm();
         if (uc.FindName("btnTabPopOut") is Button popOut)
             popOut.Click += (_, _) => PopOut(uid);
         if (uc.FindName("btnTabLanguage") is ToggleButton language)
@@ -135,18 +135,6 @@ public sealed class TabWiringService
             (uc.FindName(name) as RichTextBox)?.Document.Blocks.Clear();
         InjectDateHeader(uc);
         MainWin.RestartLogTailing(uid, tab.LogPath);
-    }
-
-    /// <summary>
-    /// Shows the DM pane at its newest message. The scroll waits for layout, since a pane that was
-    /// not selected has no height to scroll yet.
-    /// </summary>
-    private static void JumpToLatestDms(UserControl uc)
-    {
-        if (uc.FindName("tabLog0") is TabControl panes && uc.FindName("tabWhisper0b") is TabItem dms)
-            panes.SelectedItem = dms;
-        uc.Dispatcher.BeginInvoke(() => ScrollHelper.GetPaneScrollViewer(uc, "svWhisper0b")?.ScrollToBottom(),
-            System.Windows.Threading.DispatcherPriority.Loaded);
     }
 
     /// <summary>

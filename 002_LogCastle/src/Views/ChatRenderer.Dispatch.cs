@@ -10,6 +10,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using ColorConfigure.Controls;
 using ColorConfigure.Services;
+using LogCastle.Helpers;
 using LogCastle.Models;
 using LogCastle.Services;
 using LogCastle.ViewModels;
@@ -30,22 +31,6 @@ public static partial class ChatRenderer
 
     /// <summary>Raised with the tab's uid after an admin line was added to its admin pane.</summary>
     public static Action<string>? OnAdminCardAdded { get; set; }
-
-    private const uint FlashwAll = 3;
-    private const uint FlashwTimerNoFg = 12;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct FlashWInfo
-    {
-        public uint CbSize;
-        public IntPtr Hwnd;
-        public uint DwFlags;
-        public uint UCount;
-        public uint DwTimeout;
-    }
-
-    [DllImport("user32.dll")]
-    private static extern bool FlashWindowEx(ref FlashWInfo info);
 
     static string BurstKey(string uid, string verb) => uid + "|burst|" + verb;
 
@@ -434,14 +419,14 @@ public static partial class ChatRenderer
         var hwnd = new WindowInteropHelper(window).Handle;
         if (hwnd == IntPtr.Zero) return;
         // Three flashes, and the button stays lit until the window comes to the front.
-        var info = new FlashWInfo
+        var info = new Win32Interop.FLASHWINFO
         {
-            CbSize = (uint)Marshal.SizeOf<FlashWInfo>(),
+            CbSize = (uint)Marshal.SizeOf<Win32Interop.FLASHWINFO>(),
             Hwnd = hwnd,
-            DwFlags = FlashwAll | FlashwTimerNoFg,
+            DwFlags = Win32Interop.FLASHW_ALL | Win32Interop.FLASHW_TIMERNOFG,
             UCount = 3,
         };
-        FlashWindowEx(ref info);
+        Win32Interop.FlashWindowEx(ref info);
     }
 
     /// <summary>

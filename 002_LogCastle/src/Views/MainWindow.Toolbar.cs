@@ -20,14 +20,6 @@ namespace LogCastle.Views;
 /// </summary>
 public partial class MainWindow
 {
-    private const int SwRestore = 9;
-
-    [DllImport("user32.dll")]
-    private static extern bool SetForegroundWindow(nint hWnd);
-
-    [DllImport("user32.dll")]
-    private static extern bool ShowWindow(nint hWnd, int nCmdShow);
-
     // ── Toolbar ──
 
     private void WireToolbarButtons()
@@ -45,10 +37,10 @@ public partial class MainWindow
             ShowSnackbar($"{name} is not running.");
             return;
         }
-        if (Win32Interop.IsIconic(hwnd)) ShowWindow(hwnd, SwRestore);
+        if (Win32Interop.IsIconic(hwnd)) Win32Interop.ShowWindow(hwnd, Win32Interop.SW_RESTORE);
         // WindowPinService sees the client come to the front and pins this window over it,
         // unless the user turned pinning off.
-        SetForegroundWindow(hwnd);
+        Win32Interop.SetForegroundWindow(hwnd);
     }
 
     // ── About and updates ──
