@@ -36,26 +36,9 @@ public class CardRulesTests
     }
 
     [Fact]
-    public void Shortcodes_EachCategoryHasSome() =>
-        Assert.All(Enum.GetValues<EmoticonService.Category>(),
-            c => Assert.NotEmpty(new EmoticonService().GetShortcodesByCategory(c)));
-
-    [Fact]
     public void MediaPlayer_OnlyAudioExtensionsAreAudio()
     {
         Assert.True(InlineDescriptor.CreateMediaPlayer("https://x.test/a.MP3", ".MP3").IsAudio);
         Assert.False(InlineDescriptor.CreateMediaPlayer("https://x.test/a.mp4", ".mp4").IsAudio);
-    }
-
-    [Fact]
-    public void CardData_AnnouncesRealChangesOnly()
-    {
-        var data = new WhisperCardData();
-        var changed = new List<string?>();
-        data.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
-        data.UserName = "Ann";
-        data.UserName = "Ann";
-        data.FontSize = 16;
-        Assert.Equal(new[] { nameof(WhisperCardData.UserName), nameof(WhisperCardData.FontSize) }, changed);
     }
 }

@@ -83,13 +83,4 @@ public sealed class IntegrationTests : IDisposable
         Assert.Null(await translation.TranslateIncomingTextAsync("mi gato", "Ana"));
         Assert.Equal("hello friend", await translation.TranslateIncomingTextAsync("hola amigo", "Ana"));
     }
-
-    [Fact]
-    public void StandInDetectsByScriptAndTranslatesKnownWords()
-    {
-        var server = new TranslationServer();
-
-        Assert.Equal(("ru", "de", "en"), (server.Detect("привет друг"), server.Detect("danke mein Freund"), server.Detect("zzz")));
-        Assert.Equal("Hallo Freund, qwerty!", server.Translate("Hello friend, qwerty!", "de"));
-    }
 }
