@@ -69,6 +69,9 @@ public partial class MainWindow
 
         FlushMessage(uid, buffer);
         // The history arrives in one go, so the first quiet tick after it came ends the replay.
+        // The replay left the panes unscrolled, so at its end each one moves to its newest line.
+        if (_state.TabLoadingState.TryGetValue(uid, out var wasLoading) && wasLoading && _tabManager.GetUserControl(uid) is { } uc)
+            foreach (var pane in new[] { "svChat0a", "svWhisper0b", "svAdmin0c" }) LogCastle.Helpers.ScrollHelper.GetPaneScrollViewer(uc, pane)?.ScrollToBottom();
         _state.TabLoadingState[uid] = false;
     }
 
