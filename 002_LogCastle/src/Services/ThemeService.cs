@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 
@@ -10,9 +9,6 @@ namespace LogCastle.Services;
 /// </summary>
 public static class ThemeService
 {
-    // Read by InlineDescriptorBuilder, which may run off the UI thread, so it is a plain string.
-    private static volatile string s_cardFontColor = "#DDFFFFFF";
-
     public static void ApplyThemeToWindow(Window window, bool isDark, string primaryHex, string secondaryHex)
     {
         var primary = ParseOr(primaryHex, Color.FromRgb(0x3F, 0x51, 0xB5));
@@ -35,11 +31,13 @@ public static class ThemeService
         Set(res, "MaterialDesign.Brush.Secondary", secondary);
         Set(res, "MaterialDesign.Brush.Secondary.Light", Blend(secondary, Colors.White, 0.35));
         Set(res, "MaterialDesign.Brush.Secondary.Dark", Blend(secondary, Colors.Black, 0.35));
-        s_cardFontColor = body.ToString(CultureInfo.InvariantCulture);
     }
 
-    /// <summary>The text colour of chat cards in the current theme, as #AARRGGBB.</summary>
-    public static string GetCardFontColor() => s_cardFontColor;
+    /// <summary>
+    /// The text colour of chat cards: ColorConfigure's "Chat" colour, the one its previews paint
+    /// message text with over the chat background it also sets.
+    /// </summary>
+    public static string GetCardFontColor() => App.Settings.GetColor("Chat");
 
     private static void Set(ResourceDictionary res, string key, Color color)
     {

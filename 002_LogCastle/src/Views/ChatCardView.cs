@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using LogCastle.ViewModels;
+using MaterialDesignThemes.Wpf;
 
 namespace LogCastle.Views;
 
@@ -58,6 +59,21 @@ public sealed class ChatCardView : ContentControl
         var reactions = new ReactionsRowControl();
         reactions.Bind(data.MessageHash, data.ServerName);
         parts.ContentPanel.Children.Add(reactions);
+
+        // The react button opens the picker; the chosen emoji goes to the sync server as a reaction.
+        var cfg = App.Settings.Config;
+        var react = new Button
+        {
+            Content = new PackIcon { Kind = PackIconKind.EmoticonHappyOutline, Width = 14, Height = 14 },
+            Background = Brushes.Transparent,
+            BorderThickness = new Thickness(0),
+            Padding = new Thickness(2, 0, 2, 0),
+            Margin = new Thickness(6, 0, 0, 0),
+            ToolTip = App.Loc.Get("React", "React"),
+            Visibility = cfg.SyncEnabled && cfg.ReactionsEnabled ? Visibility.Visible : Visibility.Collapsed,
+        };
+        react.Click += (_, _) => ReactionPickerPopup.Show(react, emoji => _ = reactions.SendReactionAsync(emoji));
+        parts.HeaderPanel.Children.Add(react);
 
         var badge = new ReplyBadgeControl();
         badge.Bind(data.MessageHash);
