@@ -80,9 +80,9 @@ public static class BurstPillService
         pill.Tag = $"{time}  {string.Join(", ", burst.Names)} {burst.Verb}";
     }
 
-    // The same slide and fade as the accent cards: from 16 px left and transparent, started on
-    // Loaded so it runs once the pill is on screen.
-    private static void SlideIn(FrameworkElement pill)
+    // The same slide and fade as the accent cards, which use it too: from 16 px left and
+    // transparent, started on Loaded so it runs once the element is on screen.
+    internal static void SlideIn(FrameworkElement pill)
     {
         pill.Opacity = 0;
         pill.RenderTransform = new TranslateTransform(-16, 0);

@@ -316,21 +316,8 @@ public static partial class ChatRenderer
         root.Children.Add(content);
         surface.Child = root;
 
-        if (animate)
-        {
-            // The same slide and fade as the media card, started once the card is in the tree.
-            surface.Opacity = 0;
-            surface.RenderTransform = new TranslateTransform(-16, 0);
-            surface.Loaded += (_, _) =>
-            {
-                var slide = new DoubleAnimation(-16, 0, TimeSpan.FromMilliseconds(220))
-                {
-                    EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
-                };
-                (surface.RenderTransform as TranslateTransform)?.BeginAnimation(TranslateTransform.XProperty, slide);
-                surface.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)));
-            };
-        }
+        // The same slide and fade as the media card and the pills.
+        if (animate) BurstPillService.SlideIn(surface);
         return surface;
     }
 
