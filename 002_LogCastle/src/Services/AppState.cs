@@ -69,10 +69,11 @@ public sealed class AppState
 
     public Version CurrentVersion { get; } = typeof(AppState).Assembly.GetName().Version ?? new Version(1, 0);
 
-    // No update server of this product is known, so these are placeholders under a domain
-    // reserved for examples; UpdateService treats the failed fetch as "no update".
-    public string VersionFileUrl { get; } = "https://example.com/logcastle/version.txt";
-    public string BetaVersionFileUrl { get; } = "https://example.com/logcastle/version-beta.txt";
+    // The version files live on the product's web server, whose address is a setting (its
+    // default host never resolves here; UpdateService treats the failed fetch as "no update").
+    // The settings are read on each use because App creates this object before App.Settings.
+    public string VersionFileUrl => $"{App.Settings.Config.WebServerUrl.TrimEnd('/')}/logcastle/version.txt";
+    public string BetaVersionFileUrl => $"{App.Settings.Config.WebServerUrl.TrimEnd('/')}/logcastle/version-beta.txt";
 
     /// <summary>
     /// A build is a beta when its informational version carries a "-beta" suffix, for example

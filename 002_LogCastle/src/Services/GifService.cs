@@ -9,7 +9,8 @@ namespace LogCastle.Services;
 /// </summary>
 public static class GifService
 {
-    private const string BaseUrl = "https://zenvatec.example/logcastle/klipy.php";
+    // Read on each call, so the web server address in the settings applies without a restart.
+    private static string BaseUrl => $"{App.Settings.Config.WebServerUrl.TrimEnd('/')}/logcastle/klipy.php";
 
     public static async Task<List<GifResult>> SearchAsync(string query)
     {

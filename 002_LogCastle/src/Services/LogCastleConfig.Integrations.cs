@@ -20,6 +20,12 @@ public partial class LogCastleConfig
     public List<string> TranslationSkipWords { get; set; } = new();
     public List<string> TranslationSkipPhrases { get; set; } = new();
     public List<string> TranslationSkipUsers { get; set; } = new();
+
+    /// <summary>
+    /// The address of the product's web server, which answers the GIF search and holds the
+    /// version files; stubs/WebServer stands in for it at an address such as http://localhost:8080.
+    /// </summary>
+    public string WebServerUrl { get; set; } = "https://zenvatec.example";
 }
 
 public sealed class DiscordChannel
