@@ -436,9 +436,9 @@ namespace ColorConfigure
 
             try
             {
-                // Solid modes use the picker's current colour, not txtColorBG. The two match only
-                // after a drag or focus seeding.
-                var col = colorPickerBG.Color;
+                // Solid modes use txtColorBG's colour when it holds a valid one, else the picker's;
+                // the picker holds whichever background box had focus last.
+                var col = ConvertHtmlColorToBrush(txtColorBG.Text)?.Color ?? colorPickerBG.Color;
                 switch (mode)
                 {
                     case "None":
@@ -606,7 +606,7 @@ namespace ColorConfigure
             string mode = (gradientPicker.SelectedItem as ComboBoxItem)?.Content as string ?? "None";
             // Color.ToString gives #AARRGGBB, with alpha, unlike FormatHex's #RRGGBB. For example,
             // opaque red is saved as #FFFF0000.
-            string solidHex = colorPickerBG.Color.ToString();
+            string solidHex = (ConvertHtmlColorToBrush(txtColorBG.Text)?.Color ?? colorPickerBG.Color).ToString();
             string imgPath  = _imagePathBG;
             double opacity  = transparencySlider.Value;
             string stretch  = (imageStretchPicker.SelectedItem as ComboBoxItem)?.Content as string ?? "Fill";

@@ -55,6 +55,23 @@ public sealed class CoreSettingsTests : IDisposable
     }
 
     [Fact]
+    public void AChangeThroughAConfigKeptBeforeAReloadIsSaved()
+    {
+        var settings = new SettingsService();
+        var kept = settings.Config;
+        var other = new SettingsService();
+        other.Config.PalaceAlpha = true;
+        other.Save();
+        Assert.True(settings.Reload());
+
+        kept.ChatFontSize = 18.5;
+        settings.Save();
+
+        var next = new SettingsService().Config;
+        Assert.Equal((true, 18.5), (next.PalaceAlpha, next.ChatFontSize));
+    }
+
+    [Fact]
     public void ColoursComeFromSettingsConfigWithTheDefaultsBehind()
     {
         var settings = new SettingsService();

@@ -196,10 +196,11 @@ public sealed class CoreTests : IDisposable
     [InlineData("", "carol:", true)]           // a listed user, with the log's trailing colon
     [InlineData("o.k then", "Bob", true)]      // words are matched literally
     [InlineData("oxk then", "Bob", false)]
+    [InlineData("I love c++", "Bob", true)]    // a word that ends in punctuation matches too
     public void WhitelistSkipsListedWordsPhrasesAndUsers(string body, string user, bool skip)
     {
         var list = new TranslationWhitelist();
-        list.Configure(["hi", "o.k", " "], ["good night"], ["Carol"]);
+        list.Configure(["hi", "o.k", "c++", " "], ["good night"], ["Carol"]);
 
         Assert.Equal(skip, list.ShouldSkip(body, user));
     }

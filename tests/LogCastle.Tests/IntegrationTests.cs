@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using LogCastle.Services;
 using SyncServerStandIn;
-using TranslationServerStandIn;
 using Xunit;
 
 namespace LogCastle.Tests;

@@ -23,9 +23,6 @@ public sealed class DiscordService
         _settings = settings;
     }
 
-    /// <summary>Posts to the webhook URL set in the settings.</summary>
-    public Task<bool> PostWhispersAsync(string uid) => PostWhispersAsync(uid, _settings.Config.DiscordWebhookUrl);
-
     public async Task<bool> PostWhispersAsync(string uid, string webhookUrl)
     {
         var text = WhisperText(uid);

@@ -80,7 +80,8 @@ public sealed class DiscordWiringService
             var remove = new MenuItem { Header = "Remove channel" };
             remove.Click += (_, _) =>
             {
-                _settings.Config.DiscordChannels.Remove(channel);
+                // A settings reload replaces the channel objects, so the channel is found by name.
+                _settings.Config.DiscordChannels.RemoveAll(c => c.Name == channel.Name);
                 _settings.Save();
                 BuildChips();
             };

@@ -23,7 +23,11 @@ public sealed class SettingsService
     public string SettingsFilePath { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LogCastle", "LogCastleSettingsv2.json");
 
-    public LogCastleConfig Config { get; private set; }
+    /// <summary>
+    /// One object for the program's life: Reload copies into it, so a reference that a handler
+    /// kept is still the one that Save writes.
+    /// </summary>
+    public LogCastleConfig Config { get; }
 
     /// <summary>The colours that ColorConfigure saves (Settings.config).</summary>
     public ConfigService ColorConfig { get; private set; }
@@ -51,7 +55,10 @@ public sealed class SettingsService
         var loaded = ReadConfig();
         if (loaded != null && JsonSerializer.Serialize(loaded, s_jsonOptions) != JsonSerializer.Serialize(Config, s_jsonOptions))
         {
-            Config = loaded;
+            foreach (var property in typeof(LogCastleConfig).GetProperties())
+            {
+                property.SetValue(Config, property.GetValue(loaded));
+            }
             changed = true;
         }
 

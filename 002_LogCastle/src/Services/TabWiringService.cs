@@ -113,8 +113,7 @@ public sealed class TabWiringService
     private void SetPinned(bool pinned)
     {
         _pinned = pinned;
-        if (pinned) MainWin.GetPinService()?.ResumePin();
-        else MainWin.GetPinService()?.SuspendPin();
+        MainWin.GetPinService()?.SetUserPinned(pinned);
         foreach (var uc in OpenTabs())
         {
             if (uc.FindName("btnTabPin") is ToggleButton pin) pin.IsChecked = pinned;

@@ -19,9 +19,10 @@ public sealed class TranslationWhitelist
         if (wArr.Length == 0) { _wordRegex = null; }
         else
         {
-            // Words are escaped, so "c++" matches literally; with \b on both sides "hi" matches
-            // "Hi there" but not "this".
-            var pattern = @"\b(" + string.Join("|", wArr) + @")\b";
+            // Words are escaped, so "c++" matches literally; with no word character right before
+            // or after, "hi" matches "Hi there" but not "this", and "c++" matches "c++ rocks"
+            // (\b would want a word character after the "+").
+            var pattern = @"(?<!\w)(" + string.Join("|", wArr) + @")(?!\w)";
             _wordRegex = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);
         }
         _phrases = phrases.Where(p => !string.IsNullOrWhiteSpace(p))

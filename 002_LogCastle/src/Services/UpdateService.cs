@@ -24,13 +24,15 @@ public static class UpdateService
         return new UpdateCheckResult { IsUpdateAvailable = false };
     }
 
-    public static void LaunchUpdater(AppState state)
+    /// <summary>False when no Updater.exe sits beside the program, so nothing was started.</summary>
+    public static bool LaunchUpdater(AppState state)
     {
         var updater = Path.Combine(state.ProjectPath, "Updater.exe");
-        if (!File.Exists(updater)) return;
+        if (!File.Exists(updater)) return false;
         // Beta builds point the updater at the beta config; stable builds pass no arguments.
         var args = state.IsBetaRelease ? "/CONFIG UpdaterBeta.ini" : "";
         Process.Start(new ProcessStartInfo { FileName = updater, Arguments = args, WorkingDirectory = state.ProjectPath });
+        return true;
     }
 }
 

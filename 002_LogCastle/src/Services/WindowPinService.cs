@@ -62,9 +62,21 @@ public sealed class WindowPinService : IDisposable
 
     private enum PidKind : byte { Unknown = 0, Palace = 1, LogCastle = 2, Other = 3 }
     private volatile bool _suspended;
+    /// <summary>
+    /// The user's choice on the tabs' Pin buttons. A dialog's ResumePin re-pins only while it is
+    /// on, so closing a dialog restores the user's choice.
+    /// </summary>
+    private bool _userPinned = true;
+
+    public void SetUserPinned(bool pinned)
+    {
+        _userPinned = pinned;
+        if (pinned) ResumePin();
+        else SuspendPin();
+    }
 
     /// <summary>
-    /// Drops topmost and stops all pinning until ResumePin is called.
+    /// Drops topmost and stops all pinning until ResumePin is called while the user's pin is on.
     /// </summary>
     public void SuspendPin()
     {
@@ -81,6 +93,7 @@ public sealed class WindowPinService : IDisposable
 
     public void ResumePin()
     {
+        if (!_userPinned) return;
         _suspended = false;
         try
         {

@@ -24,9 +24,6 @@ public static class ChatCardViewInlineBuilder
 
     private static readonly FontFamily s_emojiFont = new("Segoe UI Emoji");
 
-    private static readonly Lazy<LinkPreviewService> s_linkPreviews =
-        new(() => new LinkPreviewService(App.Http));
-
     /// <summary>The inline for one descriptor; null for text that is empty.</summary>
     public static Inline? BuildInline(InlineDescriptor d) => d.Kind switch
     {
@@ -121,7 +118,7 @@ public static class ChatCardViewInlineBuilder
         {
             if (asked) return;
             asked = true;
-            var preview = await s_linkPreviews.Value.GetPreviewAsync(url);
+            var preview = await ChatRenderer.s_linkPreviews.Value.GetPreviewAsync(url);
             if (preview is not null) tip.Content = BuildPreview(preview);
         };
         return link;

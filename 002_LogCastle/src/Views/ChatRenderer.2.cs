@@ -247,7 +247,7 @@ public static partial class ChatRenderer
     }
 
     // Shared link preview service, created on first use.
-    private static readonly Lazy<LinkPreviewService> s_linkPreviews =
+    internal static readonly Lazy<LinkPreviewService> s_linkPreviews =
         new(() => new LinkPreviewService(App.Http));
 
     private static string ReadStringProperty(JsonElement root, string field)

@@ -55,9 +55,8 @@ public partial class MainWindow
         btnInstallUpdate.Click += (_, _) =>
         {
             // The updater replaces this program's files, so the window closes (saving tabs and
-            // settings) once it has started.
-            UpdateService.LaunchUpdater(_state);
-            Close();
+            // settings) once it has started, and stays open when there was no updater to start.
+            if (UpdateService.LaunchUpdater(_state)) Close();
         };
     }
 

@@ -28,9 +28,6 @@ public partial class MainWindow
         (chkRainbow, c => c.RainbowEnabled, (c, v) => c.RainbowEnabled = v),
         (chkRadial, c => c.RadialEnabled, (c, v) => c.RadialEnabled = v),
         (chkCardAnimations, c => c.CardAnimations, (c, v) => c.CardAnimations = v),
-        (chkReactions, c => c.ReactionsEnabled, (c, v) => c.ReactionsEnabled = v),
-        (chkSync, c => c.SyncEnabled, (c, v) => c.SyncEnabled = v),
-        (chkThreadCollapse, c => c.ThreadCollapseEnabled, (c, v) => c.ThreadCollapseEnabled = v),
         (chkUnifiedChat, c => c.UnifiedChat, (c, v) => c.UnifiedChat = v),
         (chkPalaceAlpha, c => c.PalaceAlpha, (c, v) => c.PalaceAlpha = v),
         (chkNotifySound, c => c.NotifySound, (c, v) => c.NotifySound = v),
@@ -284,15 +281,15 @@ public partial class MainWindow
     private void LoadTranslationSkipChips()
     {
         TranslationSkipChips.Children.Clear();
-        for (int kind = 0; kind < 3; kind++)
+        foreach (var kind in new[] { 0, 1, 2 })
         {
-            var list = SkipList(kind);
-            foreach (var entry in list.ToList())
+            foreach (var entry in SkipList(kind).ToList())
             {
                 var label = kind switch { 1 => $"\"{entry}\"", 2 => "@" + entry, _ => entry };
                 var remove = new Button { Padding = new Thickness(2), Margin = new Thickness(4, 0, 0, 0), Background = Brushes.Transparent, BorderThickness = new Thickness(0), ToolTip = "Remove" };
                 remove.Content = new PackIcon { Kind = PackIconKind.Close, Width = 12, Height = 12 };
-                remove.Click += (_, _) => { list.Remove(entry); OnTranslationSkipChanged(); };
+                // The list is looked up at the click, as a settings reload replaces it.
+                remove.Click += (_, _) => { SkipList(kind).Remove(entry); OnTranslationSkipChanged(); };
                 var row = new StackPanel { Orientation = Orientation.Horizontal };
                 row.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center });
                 row.Children.Add(remove);
