@@ -1,5 +1,6 @@
 // Stand-in for the MaterialDesignThemes package: the colour-zone mode of a control, kept as an
-// attached property so the mode that the code sets can be read back by a style.
+// attached property so the mode that the code sets can be read back. The package's styles paint
+// the zone; here LogCastle's MainWindow does, from the mode it reads.
 using System.Windows;
 
 namespace MaterialDesignThemes.Wpf;

@@ -1,3 +1,4 @@
+using LogCastle.Helpers;
 using LogCastle.Models;
 using LogCastle.Services;
 using Xunit;
@@ -33,6 +34,13 @@ public class CardRulesTests
         Assert.Equal(new EmoticonService.EmoteToken(false, "at 10:30 "), tokens[0]);
         Assert.Equal(new EmoticonService.EmoteToken(true, EmoticonService.GetEmoji("smile")!), tokens[1]);
         Assert.Equal(new EmoticonService.EmoteToken(false, " :nope: ok"), tokens[2]);
+    }
+
+    [Fact]
+    public void NameColor_StaysWithTheNameAndTellsNamesApart()
+    {
+        Assert.Equal(NameColors.For("dC"), NameColors.For("dC"));
+        Assert.NotEqual(NameColors.For("Alice"), NameColors.For("Bob"));
     }
 
     [Fact]

@@ -33,12 +33,7 @@ public sealed class AdminTreeService
         {
             var node = new TreeViewItem { Header = $"{group.Key} ({group.Count()})" };
             foreach (var card in group)
-            {
-                var detail = card.IsSignOnShape
-                    ? string.Join(" · ", new[] { card.IP, card.RegKey, card.Room }.Where(s => !string.IsNullOrEmpty(s)))
-                    : card.BodyText;
-                node.Items.Add(new TreeViewItem { Header = $"{card.TimeStripped}  {detail}", Tag = card });
-            }
+                node.Items.Add(new TreeViewItem { Header = $"{card.TimeStripped}  {card.BodyText}", Tag = card });
             _tree.Items.Add(node);
         }
     }

@@ -5,8 +5,8 @@ using LogCastle.Models;
 namespace LogCastle.Services;
 
 /// <summary>
-/// Pure inline-descriptor builder. Runs on the background Parse thread, never
-/// touches WPF controls. The UI thread consumes the resulting
+/// Pure inline-descriptor builder. It never touches WPF controls and never
+/// waits on the network, so it may run on the UI thread. The UI thread consumes the resulting
 /// List&lt;InlineDescriptor&gt; and materialises real WPF inlines.
 /// </summary>
 public static class InlineDescriptorBuilder
@@ -14,16 +14,17 @@ public static class InlineDescriptorBuilder
     /// <summary>
     /// Build a descriptor list for a chat body. Returns null if markdown
     /// is enabled and detected (caller will use the markdown path).
+    /// The text takes textColor, or the chat card colour when none is given.
     /// </summary>
     public static List<InlineDescriptor>? Build(string body, LogCastleConfig cfg,
-        AppState state, bool fireKeywordSound)
+        AppState state, bool fireKeywordSound, string? textColor = null)
     {
         // If the body contains markdown, prefer the MarkdownRenderer path
         // instead of the inline-run path.
         if (cfg.Markdown && MarkdownRenderer.DetectMarkdown(body))
             return null;
 
-        var chatColor = ThemeService.GetCardFontColor();
+        var chatColor = textColor ?? ThemeService.GetCardFontColor();
         var result = new List<InlineDescriptor>();
         // Both CRLF and LF count as breaks, and empty lines are kept so blank lines survive as
         // line breaks.
@@ -92,8 +93,7 @@ public static class InlineDescriptorBuilder
         }
         else if (ext == ".gif")
         {
-            // Pre-prefetch GIF bytes on background thread if not in cache
-            TryPrefetchGifBytes(url, state);
+            // The card fetches the GIF bytes when it shows the GIF (PrefetchGifBytesAsync).
             result.Add(InlineDescriptor.CreateGif(url));
         }
         else if (ext == ".svg")
@@ -111,25 +111,25 @@ public static class InlineDescriptorBuilder
     }
 
     /// <summary>
-    /// Blocking GIF prefetch — called on background Parse thread. Verifies magic bytes.
+    /// GIF prefetch that never blocks its caller, which is the UI thread. Verifies magic bytes.
+    /// Gives the cached or downloaded bytes, or null when the download failed or was no GIF.
     /// </summary>
-    private static void TryPrefetchGifBytes(string url, AppState state)
+    public static async Task<byte[]?> PrefetchGifBytesAsync(string url, AppState state)
     {
         // A cached array of length zero counts as missing, so the download is retried.
-        if (state.GifBytesCache.TryGetValue(url, out var existing) && existing.Length > 0) return;
+        if (state.GifBytesCache.TryGetValue(url, out var existing) && existing.Length > 0) return existing;
         try
         {
-            // Blocks the parse thread until the download finishes; Task.Run keeps the wait off any
-            // captured synchronisation context.
-            var bytes = System.Threading.Tasks.Task.Run(() => App.Http.GetByteArrayAsync(url)).Result;
+            var bytes = await App.Http.GetByteArrayAsync(url);
             // Six bytes is the length of the signature checked next.
-            if (bytes == null || bytes.Length < 6) return;
+            if (bytes == null || bytes.Length < 6) return null;
             // Reject non-GIF content: check magic bytes
             if (bytes[0] != 0x47 || bytes[1] != 0x49 || bytes[2] != 0x46 ||
-                bytes[3] != 0x38 || (bytes[4] != 0x37 && bytes[4] != 0x39) || bytes[5] != 0x61) return;
+                bytes[3] != 0x38 || (bytes[4] != 0x37 && bytes[4] != 0x39) || bytes[5] != 0x61) return null;
             state.GifBytesCache[url] = bytes;
+            return bytes;
         }
-        catch { }
+        catch { return null; }
     }
 
     /// <summary>

@@ -24,6 +24,8 @@ public static class ThemeService
         Set(res, "MaterialDesignCardBackground", card);
         Set(res, "MaterialDesign.Brush.Card.Background", card);
         Set(res, "MaterialDesignToolBarBackground", isDark ? Color.FromRgb(0x21, 0x21, 0x21) : Color.FromRgb(0xF5, 0xF5, 0xF5));
+        // A Light colour zone is light in either theme.
+        Set(res, "MaterialDesignLightBackground", Color.FromRgb(0xFA, 0xFA, 0xFA));
         Set(res, "PrimaryHueMidBrush", primary);
         Set(res, "MaterialDesign.Brush.Primary", primary);
         Set(res, "MaterialDesign.Brush.Primary.Light", Blend(primary, Colors.White, 0.35));

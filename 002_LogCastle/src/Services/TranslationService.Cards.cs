@@ -13,10 +13,11 @@ public sealed partial class TranslationService
         var translated = await TranslateIncomingTextAsync(body, userName);
         if (translated is null) return;
         card.OriginalBodyForTranslation = body;
-        // The translation gets the same emote, link and keyword handling as the original body;
-        // a markdown body comes back null from the builder and is shown as plain text.
-        card.TranslatedInlines = InlineDescriptorBuilder.Build(translated, _settings.Config, App.State, false)
-            ?? [InlineDescriptor.CreateText(translated, ThemeService.GetCardFontColor(), false, false, false, false)];
+        // The translation gets the same emote, link and keyword handling as the original body,
+        // and its colour, which is the whisper kind's as the name's is; a markdown body comes back
+        // null from the builder and is shown as plain text.
+        card.TranslatedInlines = InlineDescriptorBuilder.Build(translated, _settings.Config, App.State, false, card.NameColor)
+            ?? [InlineDescriptor.CreateText(translated, card.NameColor, false, false, false, false)];
         card.HasTranslation = true;
     }
 }

@@ -45,6 +45,9 @@ public sealed class ChatCardView : ContentControl
         parts.ChatNameBlock.Text = data.UserName;
         // The header has no spacing of its own, so the space keeps the time off the name.
         parts.ChatTimeBlock.Text = " " + data.TimeStripped;
+        // The time is in ColorConfigure's "Time" colour, at full strength as its preview shows it.
+        parts.ChatTimeBlock.Foreground = ChatRenderer.BrushFromHex(App.Settings.GetColor("Time"));
+        parts.ChatTimeBlock.Opacity = 1;
         parts.Control.Tag = data.CopyText;
 
         // The name moves into a VerifiedNameHost in its own slot, which adds the verified mark

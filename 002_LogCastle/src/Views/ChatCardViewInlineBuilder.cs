@@ -167,16 +167,30 @@ public static class ChatCardViewInlineBuilder
     }
 
     /// <summary>
-    /// An animated GIF from the bytes the parse thread fetched. Without them (the download failed
-    /// or was no GIF) the URL is shown as a still picture instead.
+    /// An animated GIF from its fetched bytes. Until they arrive, and when the download fails or
+    /// is no GIF, the URL is shown as a still picture instead.
     /// </summary>
     private static Inline BuildGif(string url)
     {
-        if (!App.State.GifBytesCache.TryGetValue(url, out var bytes) || bytes.Length == 0) return BuildImage(url);
-        var image = NewMediaImage(url);
-        try { Animate(image, bytes); }
+        if (!App.State.GifBytesCache.TryGetValue(url, out var bytes) || bytes.Length == 0)
+        {
+            var still = BuildImage(url);
+            if (still is InlineUIContainer { Child: Image image }) _ = AnimateWhenFetchedAsync(image, url);
+            return still;
+        }
+        var animated = NewMediaImage(url);
+        try { Animate(animated, bytes); }
         catch { return BuildImage(url); }
-        return new InlineUIContainer(image);
+        return new InlineUIContainer(animated);
+    }
+
+    // The download runs while the window stays responsive; the still picture starts to play
+    // once the bytes are here.
+    private static async Task AnimateWhenFetchedAsync(Image image, string url)
+    {
+        if (await InlineDescriptorBuilder.PrefetchGifBytesAsync(url, App.State) is not { } bytes) return;
+        try { Animate(image, bytes); }
+        catch { }
     }
 
     private static Image NewMediaImage(string url)

@@ -305,7 +305,6 @@ public static partial class ChatRenderer
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Top
         };
-        CardTemplateHelper.ApplyAvatarAppearance(avatarBorder, resolvedNameColor);
 
         var avatarChar = new TextBlock
         {
@@ -315,6 +314,8 @@ public static partial class ChatRenderer
             VerticalAlignment = VerticalAlignment.Center
         };
         avatarBorder.Child = avatarChar;
+        // After the letter is in place, so the look also gives it a colour readable on the fill.
+        CardTemplateHelper.ApplyAvatarAppearance(avatarBorder, resolvedNameColor);
 
         // Grouped-row sender timestamp under avatar (macOS hover affordance)
         var hoverTime = new TextBlock

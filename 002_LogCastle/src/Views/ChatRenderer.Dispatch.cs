@@ -111,14 +111,15 @@ public static partial class ChatRenderer
             MessageHash = msg.MessageHash,
             UserName = msg.UserName,
             ServerName = App.State.CurrentTabs.TryGetValue(uid, out var tab) ? tab.Header : "",
-            NameColor = color,
+            // The name and avatar take a colour of the sender's own; the text takes the Chat colour.
+            NameColor = NameColors.For(msg.UserName),
             TimeStripped = msg.TimestampStripped,
             TimeShort = ShortTime(msg.TimestampStripped),
             IsGrouped = previous?.UserName == msg.UserName,
             AnimateIn = cfg.CardAnimations && !loading,
             CopyText = $"{msg.TimestampStripped}  {msg.UserName}: {msg.Body}",
             // Replayed history never sounds the keyword alert.
-            Inlines = BuildBody(msg.Body, cfg, !loading),
+            Inlines = BuildBody(msg.Body, cfg, !loading, color),
             FontFamily = cfg.ChatFontFamily,
             FontSize = cfg.ChatFontSize,
             FontWeight = cfg.ChatFontWeight,
@@ -144,7 +145,8 @@ public static partial class ChatRenderer
             IsGrouped = previous != null && previous.UserName == msg.UserName && previous.IsSent == msg.IsSent,
             AnimateIn = cfg.CardAnimations && !loading,
             CopyText = $"{msg.TimestampStripped}  {msg.UserName}: {msg.Body}",
-            Inlines = BuildBody(msg.Body, cfg, !loading),
+            // As in ColorConfigure's whisper preview, the text takes the kind's colour, as the name does.
+            Inlines = BuildBody(msg.Body, cfg, !loading, color),
             OriginalBodyForTranslation = msg.Body,
             FontFamily = cfg.WhisperFontFamily,
             FontSize = cfg.WhisperFontSize,
@@ -204,12 +206,12 @@ public static partial class ChatRenderer
     }
 
     /// <summary>
-    /// The body's inline descriptors; a body with markdown comes back null from the plain builder
-    /// and takes the markdown path.
+    /// The body's inline descriptors in the text colour; a body with markdown comes back null from
+    /// the plain builder and takes the markdown path.
     /// </summary>
-    private static IEnumerable<InlineDescriptor> BuildBody(string body, LogCastleConfig cfg, bool fireKeywordSound) =>
-        InlineDescriptorBuilder.Build(body, cfg, App.State, fireKeywordSound)
-        ?? MarkdownRenderer.Render(body, ThemeService.GetCardFontColor(), cfg.RainbowEnabled, cfg.RadialEnabled);
+    private static IEnumerable<InlineDescriptor> BuildBody(string body, LogCastleConfig cfg, bool fireKeywordSound, string textColor) =>
+        InlineDescriptorBuilder.Build(body, cfg, App.State, fireKeywordSound, textColor)
+        ?? MarkdownRenderer.Render(body, textColor, cfg.RainbowEnabled, cfg.RadialEnabled);
 
     // "9:05 PM" gives "9:05", the hover time under a grouped card's avatar.
     private static string ShortTime(string time) => time.Split(' ')[0];
@@ -226,7 +228,7 @@ public static partial class ChatRenderer
     }
 
     /// <summary>A frozen brush of the colour; text that is not a colour gives white.</summary>
-    static Brush BrushFromHex(string hex)
+    internal static Brush BrushFromHex(string hex)
     {
         try
         {

@@ -362,10 +362,11 @@ public static partial class ChatRenderer
                         var capturedSv = sv;
                         sv.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
                             new System.Action(() => {
-                                // This is checked again when the callback runs, within 4 units of
-                                // the end, so a reader who scrolled up in the meantime is not
-                                // pulled down.
-                                if (ScrollHelper.IsAtBottom(capturedSv, 4))
+                                // This is checked again when the callback runs. By then the new
+                                // card has grown the content, so the live position would say
+                                // "scrolled up"; the remembered state changes only when the
+                                // reader scrolls, so one who scrolled up is not pulled down.
+                                if (ScrollHelper.GetCachedAtBottom(capturedSv))
                                     capturedSv.ScrollToBottom();
                             }));
                     }
@@ -444,7 +445,7 @@ public static partial class ChatRenderer
             {
                 var capturedSv = sv;
                 sv.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
-                    new System.Action(() => { if (ScrollHelper.IsAtBottom(capturedSv, 4)) capturedSv.ScrollToBottom(); }));
+                    new System.Action(() => { if (ScrollHelper.GetCachedAtBottom(capturedSv)) capturedSv.ScrollToBottom(); }));
                 if (banner is not null) banner.Visibility = System.Windows.Visibility.Collapsed;
             }
             else { if (banner is not null) banner.Visibility = System.Windows.Visibility.Visible; }

@@ -271,8 +271,8 @@ public partial class MainWindow
 
     /// <summary>
     /// Each tab gets its colour zone from TabWiringService when it opens, and tabs open at any
-    /// time, so a slow tick keeps the icon colours in step: each tab's inner pane icons follow its
-    /// own zone, the toolbar icons follow the zone of the tab in front.
+    /// time, so a slow tick keeps the colours in step: each tab's strip of pane headers is its own
+    /// zone, the toolbar is the zone of the tab in front, and their icons follow the zone.
     /// </summary>
     private void StartTabColorTimer()
     {
@@ -289,9 +289,29 @@ public partial class MainWindow
             if (_tabManager.GetUserControl(uid) is not { } uc || uc.FindName("tabLog0") is not TabControl panes) continue;
             var mode = ColorZoneAssist.GetMode(panes).ToString();
             ToolbarForeground.ApplyInnerTabs(uc, mode);
+            // The zone fills the strip behind the pane headers, as the package's tab style does;
+            // the panes below keep the chat background.
+            if (panes.Template?.FindName("headerPanel", panes) is Panel strip)
+                strip.SetResourceReference(Panel.BackgroundProperty, ToolbarForeground.GetBackgroundResourceKey(mode));
+            if (uc.FindName("TabHeaderButtons") is FrameworkElement buttons) UseZoneText(buttons, mode);
             if (uid == selected) toolbarMode = mode;
         }
         ToolbarForeground.Apply(this, toolbarMode);
+        ToolbarZone.SetResourceReference(Border.BackgroundProperty, ToolbarForeground.GetBackgroundResourceKey(toolbarMode));
+        UseZoneText(ToolbarZone, toolbarMode);
+    }
+
+    /// <summary>
+    /// Inside a coloured zone the theme's body brush gives way to the zone's text brush, so the
+    /// icons and labels that ask for it stay readable on the zone. The copy is renewed each tick,
+    /// which also follows a change of theme.
+    /// </summary>
+    private void UseZoneText(FrameworkElement zone, string mode)
+    {
+        if (mode == nameof(ColorZoneMode.Standard))
+            zone.Resources.Remove("MaterialDesignBody");
+        else
+            zone.Resources["MaterialDesignBody"] = FindResource(ToolbarForeground.GetForegroundResourceKey(mode));
     }
 
     // ── Admin summary ──

@@ -35,6 +35,20 @@ public static class ToolbarForeground
         _                                 => "MaterialDesign.Brush.Primary",
     };
 
+    // Maps a ColorZoneMode name string to the brush resource that fills a zone of that mode, as the
+    // package's colour zones do; other modes keep the toolbar's own background.
+    public static string GetBackgroundResourceKey(string colorZoneMode) => colorZoneMode switch
+    {
+        "PrimaryLight"   => "MaterialDesign.Brush.Primary.Light",
+        "PrimaryMid"     => "MaterialDesign.Brush.Primary",
+        "PrimaryDark"    => "MaterialDesign.Brush.Primary.Dark",
+        "SecondaryLight" => "MaterialDesign.Brush.Secondary.Light",
+        "SecondaryMid"   => "MaterialDesign.Brush.Secondary",
+        "SecondaryDark"  => "MaterialDesign.Brush.Secondary.Dark",
+        "Light"          => "MaterialDesignLightBackground",
+        _                => "MaterialDesignToolBarBackground",
+    };
+
     // Explicitly sets the foreground on the title-bar controls to match the colour zone mode.
     public static void Apply(Window window, string colorZoneMode)
     {
