@@ -1,7 +1,9 @@
-// Stands in for the product's sync/identity server. It keeps in memory what that server keeps:
-// the accounts, the palace name each account has paired on each chat server, the profile colour
-// of each account, the reactions on messages and the replies between messages. LogCastle creates
-// one instance itself, so everything lasts as long as the program runs.
+// Stands in for the product's sync/identity server. It keeps what that server keeps: the
+// accounts, the palace name each account has paired on each chat server, the profile colour of
+// each account, the reactions on messages and the replies between messages. LogCastle creates one
+// instance itself and gives it a data file, so all of it lasts from one run to the next.
+using System.Text.Json;
+
 namespace SyncServerStandIn;
 
 public sealed record PairOutcome(bool Ok, string Code);
@@ -27,6 +29,27 @@ public sealed class SyncServer
     private readonly Dictionary<long, string> _colors = new();
     private readonly List<Reaction> _reactions = new();
     private readonly List<Reply> _replies = new();
+    private readonly string? _dataFile;
+
+    private sealed record SavedData(List<Pairing> Pairings, Dictionary<long, string> Colors,
+        List<Reaction> Reactions, List<Reply> Replies);
+
+    /// <summary>
+    /// With a data file, the server reads it here when it exists and writes it after each change;
+    /// without one, it keeps its data in memory only.
+    /// </summary>
+    public SyncServer(string? dataFile = null)
+    {
+        _dataFile = dataFile;
+        if (dataFile is null || !File.Exists(dataFile)) return;
+        var saved = JsonSerializer.Deserialize<SavedData>(File.ReadAllText(dataFile))!;
+        foreach (var pairing in saved.Pairings)
+            _pairings[pairing.ServerName + "|" + pairing.PalaceName] = pairing;
+        foreach (var (account, color) in saved.Colors)
+            _colors[account] = color;
+        _reactions.AddRange(saved.Reactions);
+        _replies.AddRange(saved.Replies);
+    }
 
     /// <summary>
     /// Issues a new account id. Ids are random, so an id saved before a restart never meets a new
@@ -54,6 +77,7 @@ public sealed class SyncServer
                 && string.Equals(p.Value.ServerName, serverName, StringComparison.OrdinalIgnoreCase)).ToList())
                 _pairings.Remove(old.Key);
             _pairings[key] = new Pairing(serverName, palaceName, accountId, ColorOf(accountId));
+            Save();
             return new PairOutcome(true, "ok");
         }
     }
@@ -69,6 +93,7 @@ public sealed class SyncServer
                 if (_pairings[key].AccountId == accountId)
                     _pairings[key] = _pairings[key] with { ColorHex = colorHex };
             }
+            Save();
         }
     }
 
@@ -84,9 +109,9 @@ public sealed class SyncServer
         {
             int removed = _reactions.RemoveAll(r => r.MessageHash == messageHash && r.Emoji == emoji
                 && r.PalaceName == palaceName);
-            if (removed > 0) return new ReactOutcome(true, false);
-            _reactions.Add(new Reaction(messageHash, serverName, emoji, palaceName, Now()));
-            return new ReactOutcome(true, true);
+            if (removed == 0) _reactions.Add(new Reaction(messageHash, serverName, emoji, palaceName, Now()));
+            Save();
+            return new ReactOutcome(true, removed == 0);
         }
     }
 
@@ -102,6 +127,7 @@ public sealed class SyncServer
                 && string.Equals(p.ServerName, serverName, StringComparison.OrdinalIgnoreCase));
             if (pairing is null || string.IsNullOrEmpty(childHash) || string.IsNullOrEmpty(parentHash)) return false;
             _replies.Add(new Reply(childHash, parentHash, accountId, serverName, pairing.PalaceName, Now()));
+            Save();
             return true;
         }
     }
@@ -119,6 +145,15 @@ public sealed class SyncServer
     public IReadOnlyList<Pairing> GetPairings()
     {
         lock (_gate) return _pairings.Values.ToList();
+    }
+
+    // Called under the lock, after each change.
+    private void Save()
+    {
+        if (_dataFile is null) return;
+        Directory.CreateDirectory(Path.GetDirectoryName(_dataFile)!);
+        File.WriteAllText(_dataFile, JsonSerializer.Serialize(
+            new SavedData(_pairings.Values.ToList(), _colors, _reactions, _replies)));
     }
 
     private string ColorOf(long accountId) => _colors.TryGetValue(accountId, out var c) ? c : "";

@@ -26,6 +26,8 @@ public sealed class IntegrationTests : IDisposable
     private sealed class Client
     {
         public ConcurrentDictionary<string, List<RemoteReactionEntry>> Reactions { get; } = new();
+        public ConcurrentDictionary<string, List<RemoteReplyEntry>> RepliesByChild { get; } = new();
+        public ConcurrentDictionary<string, List<RepliesToParentEntry>> RepliesByParent { get; } = new();
         public ConcurrentDictionary<string, string?> Verified { get; } = new();
         public ConcurrentDictionary<string, string> MyPairings { get; } = new();
         public SyncClient Sync { get; }
@@ -33,7 +35,7 @@ public sealed class IntegrationTests : IDisposable
         public Client(SyncServer server, string name)
         {
             long account = server.CreateAccount();
-            Sync = new SyncClient(server, () => account, () => name, Reactions, new(), new(), Verified, MyPairings);
+            Sync = new SyncClient(server, () => account, () => name, Reactions, RepliesByChild, RepliesByParent, Verified, MyPairings);
         }
     }
 
@@ -67,6 +69,24 @@ public sealed class IntegrationTests : IDisposable
         Assert.Equal(("smile", "Ann"), (entry.Emoji, entry.PalaceName));
         Assert.Equal((true, false), (removed.Ok, removed.Added));
         Assert.Empty(client.Reactions["hash1"]);
+    }
+
+    [Fact]
+    public async Task AReplyIsStoredOnlyForAnAccountPairedOnThatServer()
+    {
+        var server = new SyncServer();
+        var paired = new Client(server, "Bob");
+        var unpaired = new Client(server, "Ann");
+        await paired.Sync.PairAsync("Welcome", "Bob");
+
+        var stored = await paired.Sync.ReplyAsync("Welcome", "child1", "parent");
+        var refused = await unpaired.Sync.ReplyAsync("Welcome", "child2", "parent");
+
+        Assert.Equal((true, false), (stored, refused));
+        var reply = Assert.Single(paired.RepliesByChild["child1"]);
+        Assert.Equal(("parent", "Bob"), (reply.ParentHash, reply.PalaceName));
+        Assert.Equal("child1", Assert.Single(paired.RepliesByParent["parent"]).ChildHash);
+        Assert.False(unpaired.RepliesByChild.ContainsKey("child2"));
     }
 
     [Fact]

@@ -49,6 +49,12 @@ public sealed class AppState
     public ConcurrentDictionary<string, bool> ThreadCollapseExpanded { get; } = new();
     public ConcurrentDictionary<string, string> MyActivePairings { get; } = new();
 
+    /// <summary>
+    /// Server name to the hash of the message that a card's Reply button marked; the user's next
+    /// own live line on that server is sent as the reply to it.
+    /// </summary>
+    public ConcurrentDictionary<string, string> PendingReplies { get; } = new();
+
     /// <summary>Verified user names to their signature colour (null when none is set).</summary>
     public ConcurrentDictionary<string, string?> VerifiedPairings { get; } = new();
 

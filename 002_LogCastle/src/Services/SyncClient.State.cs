@@ -1,3 +1,4 @@
+using System.IO;
 using SyncServerStandIn;
 
 namespace LogCastle.Services;
@@ -5,11 +6,12 @@ namespace LogCastle.Services;
 public sealed partial class SyncClient
 {
     /// <summary>
-    /// The program creates the in-memory stand-in server here, and the client fills the app
-    /// state's sync dictionaries from it.
+    /// The program creates the stand-in server here, keeping its data in %LOCALAPPDATA%\LogCastle,
+    /// and the client fills the app state's sync dictionaries from it.
     /// </summary>
     public SyncClient(AppState state, IdentityService? identity)
-        : this(new SyncServer(), () => identity?.AccountId ?? 0, () => state.Username,
+        : this(new SyncServer(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LogCastle", "SyncServer.json")),
+            () => identity?.AccountId ?? 0, () => state.Username,
             state.ReactionsByMessage, state.RepliesByChildHash, state.RepliesByParentHash,
             state.VerifiedPairings, state.MyActivePairings)
     {

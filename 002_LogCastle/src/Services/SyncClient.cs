@@ -62,6 +62,17 @@ public sealed partial class SyncClient
         return Task.FromResult(new ReactResult(outcome.Ok, outcome.Added));
     }
 
+    /// <summary>
+    /// Links the user's line childHash to the earlier message parentHash; the server stores it only
+    /// when the account has paired a name on that server.
+    /// </summary>
+    public Task<bool> ReplyAsync(string serverName, string childHash, string parentHash)
+    {
+        var ok = _server.AddReply(_accountId(), serverName, childHash, parentHash);
+        Pull();
+        return Task.FromResult(ok);
+    }
+
     public Task SetProfileColorAsync(string colorHex)
     {
         _server.SetProfileColor(_accountId(), colorHex);

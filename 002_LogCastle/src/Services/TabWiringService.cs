@@ -34,6 +34,9 @@ public sealed class TabWiringService
     {
         _tabs[uid] = uc;
         TabColoring.Apply(uc, s_pastelModes[Random.Shared.Next(s_pastelModes.Length)]);
+        // Replies are kept per server, as the cards' server name.
+        if (uc.FindName("pendingReplyBanner") is PendingReplyBanner banner && _state.CurrentTabs.TryGetValue(uid, out var tab))
+            banner.Bind(tab.Header);
 
         if (uc.FindName("btnTabSettings") is Button settings)
             settings.Click += (_, _) => FontOptionsDialog.Show(MainWin, _settings, ActiveFontTarget(uc));

@@ -76,7 +76,32 @@ public sealed class ChatCardView : ContentControl
             Visibility = cfg.SyncEnabled && cfg.ReactionsEnabled ? Visibility.Visible : Visibility.Collapsed,
         };
         react.Click += (_, _) => ReactionPickerPopup.Show(react, emoji => _ = reactions.SendReactionAsync(emoji));
-        parts.HeaderPanel.Children.Add(react);
+
+        // The reply button marks this message as the one that the user's next line on this server
+        // answers; the tab's PendingReplyBanner shows it until then.
+        var reply = new Button
+        {
+            Content = new PackIcon { Kind = PackIconKind.Reply, Width = 14, Height = 14 },
+            Background = Brushes.Transparent,
+            BorderThickness = new Thickness(0),
+            Padding = new Thickness(2, 0, 2, 0),
+            ToolTip = App.Loc.Get("Reply", "Reply"),
+            Visibility = react.Visibility,
+        };
+        reply.Click += (_, _) => App.State.PendingReplies[data.ServerName] = data.MessageHash;
+
+        // The buttons take a column of their own at the card's right, so grouped cards, whose
+        // header is hidden, show them too.
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Top };
+        foreach (var button in new[] { react, reply })
+        {
+            button.SetResourceReference(ForegroundProperty, "MaterialDesignBody");
+            actions.Children.Add(button);
+        }
+        var outer = (Grid)parts.ContentPanel.Parent;
+        outer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Grid.SetColumn(actions, 2);
+        outer.Children.Add(actions);
 
         var badge = new ReplyBadgeControl();
         badge.Bind(data.MessageHash);

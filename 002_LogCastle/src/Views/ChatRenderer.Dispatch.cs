@@ -126,6 +126,10 @@ public static partial class ChatRenderer
             FontStyle = cfg.ChatFontStyle,
         };
         AppendToVirtualizedList(uid, items, card, "svChat0a", "scrollBannerChat0a");
+        // The user's own next live line on this server answers the message that a card's Reply
+        // button marked; replayed history sends nothing.
+        if (!loading && msg.UserName == App.State.Username && App.State.PendingReplies.TryRemove(card.ServerName, out var parentHash))
+            _ = App.Sync?.ReplyAsync(card.ServerName, msg.MessageHash, parentHash);
     }
 
     private static void AddWhisperCard(MainWindow window, string uid, ParsedMessage msg, LogCastleConfig cfg, string color)
