@@ -58,8 +58,8 @@ public sealed class SyncPanelService
         panel.Children.Add(Flag("Collapse long reply threads", cfg.ThreadCollapseEnabled, v => cfg.ThreadCollapseEnabled = v));
         expander.Content = panel;
 
-        // The stand-in server starts empty with each run, so the saved profile colour is handed
-        // to it again.
+        // The saved profile colour is handed to the server again at start; the call also fills the
+        // sync state with what the server kept from earlier runs.
         if (App.Identity?.HasIdentity == true) App.Sync?.SetProfileColorAsync(cfg.SyncProfileColor);
         ShowAccount();
         ShowSwatch();
