@@ -879,10 +879,11 @@ namespace ColorConfigure
 
             try
             {
-                var col = (Color)ColorConverter.ConvertFromString(input)!;
+                // The pattern lets the '#' be left out, but the converter needs it.
+                string hex = "#" + input.TrimStart('#');
+                var col = (Color)ColorConverter.ConvertFromString(hex)!;
                 colorPickerGrad.Color          = col;
-                // Stores the text as typed, so a stop may be kept without '#'.
-                _gradStopColors[_activeGradStop] = input;
+                _gradStopColors[_activeGradStop] = hex;
                 UpdateGradSwatches();
                 UpdateGradBar();
                 RenderGradientPreview();

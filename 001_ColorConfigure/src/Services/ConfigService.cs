@@ -67,14 +67,17 @@ namespace ColorConfigure.Services
 
         private void EnsureSkeleton()
         {
-            // If the root element is present under another name, a second root is appended, and
-            // XmlDocument rejects a document with two root elements.
+            // A root element under another name is replaced, because XmlDocument rejects a second
+            // root element.
             XmlElement root = _doc.DocumentElement is { Name: "Parameters" } de
                               ? de
                               : _doc.CreateElement("Parameters");
 
             if (ReferenceEquals(root, _doc.DocumentElement) is false)
-                _doc.AppendChild(root);
+            {
+                if (_doc.DocumentElement is { } other) _doc.ReplaceChild(root, other);
+                else _doc.AppendChild(root);
+            }
 
             // Ensure <Settings>
             XmlElement settings =
