@@ -24,6 +24,7 @@ public static class BurstPillService
         public required List<string> Names { get; init; }
         public required string Verb { get; init; }
         public required string ColorHex { get; init; }
+        public string Time { get; set; } = "";
     }
 
     // What each burst pill shows, so a name can be added later; held weakly, so a pill that left
@@ -60,6 +61,18 @@ public static class BurstPillService
         Refill(border, burst, time);
     }
 
+    /// <summary>
+    /// Takes a name out of a pill made by CreateBurstPill, which stays for the other names, and
+    /// returns true; any other element is left as it is and gives false.
+    /// </summary>
+    public static bool RemoveNameFromBurst(FrameworkElement pill, string name)
+    {
+        if (pill is not Border border || !s_bursts.TryGetValue(pill, out var burst)) return false;
+        burst.Names.Remove(name);
+        Refill(border, burst, burst.Time);
+        return true;
+    }
+
     // The pill element stays the same object, because the list and the burst state hold it; only
     // its look is taken over from a freshly built pill.
     private static void Refill(Border pill, Burst burst, string time)
@@ -78,22 +91,26 @@ public static class BurstPillService
         pill.HorizontalAlignment = fresh.HorizontalAlignment;
         pill.ToolTip = burst.Names.Count > ShownNames ? string.Join(", ", burst.Names) : null;
         pill.Tag = $"{time}  {string.Join(", ", burst.Names)} {burst.Verb}";
+        burst.Time = time;
     }
 
     // The same slide and fade as the accent cards, which use it too: from 16 px left and
-    // transparent, started on Loaded so it runs once the element is on screen.
+    // transparent, started on the first Loaded so it runs once the element is on screen and does
+    // not replay after a tab switch.
     internal static void SlideIn(FrameworkElement pill)
     {
         pill.Opacity = 0;
         pill.RenderTransform = new TranslateTransform(-16, 0);
-        pill.Loaded += (_, _) =>
+        void OnLoaded(object sender, RoutedEventArgs e)
         {
+            pill.Loaded -= OnLoaded;
             var slide = new DoubleAnimation(-16, 0, TimeSpan.FromMilliseconds(220))
             {
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
             };
             (pill.RenderTransform as TranslateTransform)?.BeginAnimation(TranslateTransform.XProperty, slide);
             pill.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)));
-        };
+        }
+        pill.Loaded += OnLoaded;
     }
 }

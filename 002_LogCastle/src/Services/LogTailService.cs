@@ -85,6 +85,8 @@ public sealed class LogTailService : IDisposable
             NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size,
             EnableRaisingEvents = true
         };
+        // A Stop that ran while the watcher was being made could not dispose it.
+        if (ct.IsCancellationRequested) { _watcher.Dispose(); return; }
         // The handler captures a local so it always releases the semaphore this call created.
         var capturedSignal = _fileSignal;
         _watcher.Changed += (_, _) =>

@@ -18,6 +18,8 @@ public sealed class ThreadCollapseService
     private readonly AppState _state;
     private readonly SettingsService _settings;
     private IDisposable? _refreshTick;
+    // Whether the last pass hid any card, so a pass after the feature is turned off shows them again.
+    private bool _anyCollapsed;
 
     public ThreadCollapseService(AppState state, SettingsService settings)
     {
@@ -116,14 +118,15 @@ public sealed class ThreadCollapseService
         var cfg = _settings.Config;
         bool mdActive = cfg.SyncEnabled && cfg.ThreadCollapseEnabled;
         // No work to do if we're disabled and there's no lingering collapse state
-        // to clear. Keeps the 1-Hz tick nearly free for the default config.
-        if (!mdActive && _state.ThreadCollapseExpanded.IsEmpty) return;
+        // or hidden card to clear. Keeps the 1-Hz tick nearly free for the default config.
+        if (!mdActive && !_anyCollapsed && _state.ThreadCollapseExpanded.IsEmpty) return;
 
         // Build the child→parent map once per pass instead of per card, per tab.
         var childToParent = mdActive ? BuildChildToParentMap(cfg.ThreadCollapseThreshold) : new();
 
         TabManager? tm = ChatRenderer.TabManager;
         if (tm == null) return;
+        _anyCollapsed = false;
         foreach (var kv in _state.CurrentTabs)
         {
             string tabId = kv.Key;
@@ -154,6 +157,7 @@ public sealed class ThreadCollapseService
                     if (!IsExpanded(parentInfo.ParentHash))
                     {
                         desired = Visibility.Collapsed;
+                        _anyCollapsed = true;
                     }
                 }
                 // Only a changed value is written, so the once-per-second pass does not rewrite

@@ -14,7 +14,8 @@ namespace LogCastle.Services;
 /// </summary>
 public sealed class WindowPinService : IDisposable
 {
-    private const uint SWP_NOSIZE_NOMOVE = 0x0003;
+    // SWP_NOSIZE | SWP_NOMOVE, and SWP_NOACTIVATE so that pinning never takes focus from the client.
+    private const uint SWP_NOSIZE_NOMOVE = 0x0013;
 
     private readonly Window _window;
     private readonly AppState _state;
@@ -297,7 +298,7 @@ public sealed class WindowPinService : IDisposable
         if (_programmaticMinimize > 0) { _programmaticMinimize--; return; }
         // A manual restore while the client is minimized stops this service from following it
         // until both are visible again.
-        if (_palaceWasMinimized && _window.WindowState == WindowState.Normal)
+        if (_palaceWasMinimized && _window.WindowState != WindowState.Minimized)
             _userTookControl = true;
     }
 

@@ -162,7 +162,14 @@ namespace LogCastle.Views
             Unloaded += OnUnloaded;
         }
 
-        private void OnLoaded(object sender, RoutedEventArgs e) => SubscribeINPC();
+        /// <summary>
+        /// Changes made while unloaded were not observed, so the card is rebuilt from its data.
+        /// </summary>
+        private void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            SubscribeINPC();
+            if (_boundData != null) RebuildFull(_boundData);
+        }
         /// <summary>
         /// Dropping the subscription on unload keeps the data item from holding this view alive.
         /// </summary>

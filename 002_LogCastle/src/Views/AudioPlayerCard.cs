@@ -65,8 +65,9 @@ public static class AudioPlayerCard
             {
                 try
                 {
-                    // The source is assigned on every play, including a resume after pause.
-                    player.Source = new Uri(mediaUrl, UriKind.Absolute);
+                    // The source is assigned on the first play only, so a resume after pause goes on
+                    // from where it paused.
+                    if (player.Source == null) player.Source = new Uri(mediaUrl, UriKind.Absolute);
                     player.Play();
                     playIcon.Kind = PackIconKind.Pause;
                     // Set last so a throwing Uri or Play leaves the card in the stopped state.

@@ -121,10 +121,11 @@ public static partial class ChatRenderer
             surface.Opacity = 0;
             surface.RenderTransform = new TranslateTransform(-16, 0);
             // Animations start on Loaded, so they run once the card is in the visual tree and not
-            // while it is only being built. Loaded can fire again after the card is re-parented,
-            // which replays the animation.
-            surface.Loaded += (_, _) =>
+            // while it is only being built. Loaded fires again after a tab switch or re-parenting,
+            // so the handler removes itself and the animation plays once.
+            void OnLoaded(object sender, RoutedEventArgs e)
             {
+                surface.Loaded -= OnLoaded;
                 // The slide runs for 220ms and the fade for 180ms, so the card is fully opaque
                 // before it stops moving.
                 var slide = new DoubleAnimation(-16, 0, TimeSpan.FromMilliseconds(220))
@@ -134,7 +135,8 @@ public static partial class ChatRenderer
                 var fade = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180));
                 (surface.RenderTransform as TranslateTransform)?.BeginAnimation(TranslateTransform.XProperty, slide);
                 surface.BeginAnimation(UIElement.OpacityProperty, fade);
-            };
+            }
+            surface.Loaded += OnLoaded;
         }
 
         return surface;

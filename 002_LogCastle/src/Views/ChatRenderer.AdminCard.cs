@@ -169,15 +169,19 @@ public static partial class ChatRenderer
             var slideIn = new TranslateTransform(-16, 0);
             uc.RenderTransform = slideIn;
             uc.Opacity = 0;
-            uc.Loaded += (_, _) =>
+            // Loaded fires again after a tab switch, so the handler removes itself and the slide
+            // plays once.
+            void OnLoaded(object sender, RoutedEventArgs e)
             {
+                uc.Loaded -= OnLoaded;
                 // Stopped animations fall back to the base values, so those must be the end values.
                 slideIn.X = 0; uc.Opacity = 1;
                 var slideAnim = new DoubleAnimation(-16, 0, TimeSpan.FromMilliseconds(220)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }, FillBehavior = FillBehavior.Stop };
                 var fadeAnim = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)) { FillBehavior = FillBehavior.Stop };
                 slideIn.BeginAnimation(TranslateTransform.XProperty, slideAnim);
                 uc.BeginAnimation(UIElement.OpacityProperty, fadeAnim);
-            };
+            }
+            uc.Loaded += OnLoaded;
         }
 
         if (!string.IsNullOrEmpty(copyText))
@@ -416,8 +420,11 @@ public static partial class ChatRenderer
 
         if (animOn)
         {
-            uc.Loaded += (_, _) =>
+            // Loaded fires again after a tab switch, so the handler removes itself and the fade
+            // plays once.
+            void OnLoaded(object sender, RoutedEventArgs e)
             {
+                uc.Loaded -= OnLoaded;
                 var anim = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(200))
                 {
                     FillBehavior = FillBehavior.Stop
@@ -425,7 +432,8 @@ public static partial class ChatRenderer
                 // The stopped fade falls back to the base opacity, so that must be the end value.
                 uc.Opacity = 1;
                 uc.BeginAnimation(UIElement.OpacityProperty, anim);
-            };
+            }
+            uc.Loaded += OnLoaded;
         }
 
         // The card is returned empty. The caller fills the name, time, avatar letter and message

@@ -66,8 +66,9 @@ public static partial class ChatRenderer
                 var contLB  = oldUc?.FindName("icChat0a") as ListBox;
                 var contRTB = oldUc?.FindName("MainMessage0a") as RichTextBox;
 
-                // Remove from the appropriate container (enterPill is virtualised in icChat0a).
-                if (enterPill != null)
+                // Remove from the appropriate container (enterPill is virtualised in icChat0a). A
+                // burst pill shared with others only loses this name.
+                if (enterPill != null && !BurstPillService.RemoveNameFromBurst(enterPill, name))
                 {
                     // Containers are tried in order: the bound collection, then Items only when
                     // ItemsSource is null, then the RichTextBox blocks. WPF throws if Items is
@@ -173,6 +174,8 @@ public static partial class ChatRenderer
             {
                 state.LastEnterEvent[enterKey] = state.TimeProvider.GetUtcNow().UtcDateTime;
                 state.LastEnterPill[enterKey]  = new System.WeakReference<FrameworkElement>(newBurst);
+                // The first name's own card is gone, so a quick "left" of theirs finds the burst.
+                state.LastEnterPill[uid + "|" + pend.UserName] = new System.WeakReference<FrameworkElement>(newBurst);
             }
             return;
         }
@@ -214,7 +217,7 @@ public static partial class ChatRenderer
                                   string header, string body, string accentColor, string iconKind)
     {
         var isL    = App.State.TabLoadingState.TryGetValue(uid, out var ld) && ld;
-        var animate = !isL;
+        var animate = cfg.CardAnimations && !isL;
         // The last text is the plain-text form. For example, "10:01  [Page]" when the body is
         // empty, or "10:01  [Page] hello" otherwise.
         var card = CreateInlineAccentCard(header, body, msg.TimestampStripped, accentColor, iconKind,
@@ -232,7 +235,7 @@ public static partial class ChatRenderer
                                      bool incrementBadge)
     {
         var isL    = state.TabLoadingState.TryGetValue(uid, out var ld) && ld;
-        var animate = !isL;
+        var animate = cfg.CardAnimations && !isL;
         var card = CreateInlineAccentCard(header, body, msg.TimestampStripped, accentColor, iconKind,
                                           string.IsNullOrEmpty(body) ? msg.TimestampStripped + "  [" + header + "]"
                                                                      : $"{msg.TimestampStripped}  [{header}] {body}", false, animate);

@@ -165,9 +165,9 @@ namespace LogCastle.Views
 
  static WhisperCardView()
  {
- // These animations are static and shared by every card. Fade in goes 0 to 0.55 over 180 ms, and
- // fade out goes 0.55 to 0 over 250 ms.
- HoverFadeIn = new DoubleAnimation(0, 0.55, TimeSpan.FromMilliseconds(180)) { FillBehavior = FillBehavior.Stop };
+ // These animations are static and shared by every card. Fade in goes 0 to 0.55 over 180 ms and
+ // holds, and fade out goes 0.55 to 0 over 250 ms, back to the base opacity 0.
+ HoverFadeIn = new DoubleAnimation(0, 0.55, TimeSpan.FromMilliseconds(180));
  HoverFadeOut = new DoubleAnimation(0.55, 0, TimeSpan.FromMilliseconds(250)) { FillBehavior = FillBehavior.Stop };
  }
 
@@ -175,7 +175,12 @@ namespace LogCastle.Views
  //   LIFECYCLE
  // ------------------------------------------------------------------
 
- private void OnLoaded(object sender, RoutedEventArgs e) => SubscribeINPC();
+ // Changes made while unloaded were not observed, so the card is rebuilt from its data.
+ private void OnLoaded(object sender, RoutedEventArgs e)
+ {
+ SubscribeINPC();
+ if (_boundData != null) RebuildFull(_boundData);
+ }
 
  private void OnUnloaded(object sender, RoutedEventArgs e) => UnsubscribeINPC();
 
