@@ -94,7 +94,7 @@ public static class BurstPillService
         burst.Time = time;
     }
 
-    // The same slide and fade as the accent cards, which use it too: from 16 px left and
+    // The same slide and fade as the accent and media cards, which use it too: from 16 px left and
     // transparent, started on the first Loaded so it runs once the element is on screen and does
     // not replay after a tab switch.
     internal static void SlideIn(FrameworkElement pill)

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using MaterialDesignThemes.Wpf;
 using LogCastle.Services;
 
@@ -114,30 +113,8 @@ public static partial class ChatRenderer
         // records the body as it was at creation, so later body updates leave it stale.
         surface.Tag = $"{time}  {userName} is playing: {bodyText}";
 
-        if (animate)
-        {
-            // The start state has to match the animations' first frame, which is opacity 0 and
-            // 16px to the left. Otherwise the card flashes in place before it slides.
-            surface.Opacity = 0;
-            surface.RenderTransform = new TranslateTransform(-16, 0);
-            // Animations start on Loaded, so they run once the card is in the visual tree and not
-            // while it is only being built. Loaded fires again after a tab switch or re-parenting,
-            // so the handler removes itself and the animation plays once.
-            void OnLoaded(object sender, RoutedEventArgs e)
-            {
-                surface.Loaded -= OnLoaded;
-                // The slide runs for 220ms and the fade for 180ms, so the card is fully opaque
-                // before it stops moving.
-                var slide = new DoubleAnimation(-16, 0, TimeSpan.FromMilliseconds(220))
-                {
-                    EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
-                };
-                var fade = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180));
-                (surface.RenderTransform as TranslateTransform)?.BeginAnimation(TranslateTransform.XProperty, slide);
-                surface.BeginAnimation(UIElement.OpacityProperty, fade);
-            }
-            surface.Loaded += OnLoaded;
-        }
+        // The shared slide and fade, played once on the first Loaded.
+        if (animate) BurstPillService.SlideIn(surface);
 
         return surface;
     }
