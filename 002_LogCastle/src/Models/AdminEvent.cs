@@ -1,5 +1,3 @@
-using System.Windows.Media.Imaging; // BitmapImage
-
 namespace LogCastle.Models
 {
     /// <summary>

@@ -3,7 +3,7 @@ using LogCastle.Services;
 
 namespace LogCastle.Views;
 
-/// <summary>Bundle returned by <see cref="ChatRenderer.CreateChatCard"/>.</summary>
+/// <summary>Bundle returned by <see cref="ChatRenderer.CreateChatCardControl"/>.</summary>
 public sealed class ChatCardParts
 {
     /// <summary>
