@@ -29,7 +29,7 @@ namespace ColorConfigure
         /// <summary>
         /// Set by the PreviewMouseDown of all three pickers and cleared on mouse-up. While it is
         /// true, mouse-move over a picker is treated as a drag and pushes live colours.
-        /// GradientPicker_SelectionChanged also ignores changes while it is set.
+        /// BrushTypePicker_SelectionChanged also ignores changes while it is set.
         /// </summary>
         private bool _mouseButtonDown;
         /// <summary>
@@ -42,7 +42,7 @@ namespace ColorConfigure
         /// to an image mode can reapply it without reloading the file. Null means no image is
         /// loaded.
         /// </summary>
-        private ImageBrush? _tempBrush;
+        private ImageBrush? _imageBrush;
 
         private int _activeGradStop = 1;
         /// <summary>
@@ -108,7 +108,7 @@ namespace ColorConfigure
             txtRadialColor1.GotFocus   += (_, _) => HandleBgFocus("txtRadialColor1",   "RADIAL COLOR 1",   txtRadialColor1.Text);
             txtRadialColor2.GotFocus   += (_, _) => HandleBgFocus("txtRadialColor2",   "RADIAL COLOR 2",   txtRadialColor2.Text);
 
-            gradientPicker.SelectionChanged      += GradientPicker_SelectionChanged;
+            brushTypePicker.SelectionChanged      += BrushTypePicker_SelectionChanged;
             imageStretchPicker.SelectionChanged  += ImageStretchPicker_SelectionChanged;
             transparencySlider.ValueChanged      += TransparencySlider_ValueChanged;
 
@@ -146,7 +146,7 @@ namespace ColorConfigure
             initP.Inlines.Add(initRun);
             MainMessage0a.Document.Blocks.Add(initP);
 
-            // Seeding changes gradientPicker, the slider and the stretch picker, and their
+            // Seeding changes brushTypePicker, the slider and the stretch picker, and their
             // handlers are already attached above, so they also run during seeding.
             SeedBackgroundTab();
             RenderBgPreview();
@@ -376,7 +376,7 @@ namespace ColorConfigure
             }
 
             // Live-update the preview on whichever gradient target is active.
-            string mode = (gradientPicker.SelectedItem as ComboBoxItem)?.Content as string ?? string.Empty;
+            string mode = (brushTypePicker.SelectedItem as ComboBoxItem)?.Content as string ?? string.Empty;
 
             switch (_lastFocused)
             {
@@ -426,13 +426,13 @@ namespace ColorConfigure
             }
         }
 
-        private void GradientPicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void BrushTypePicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // The picker label changes are ignored mid-drag so a drag cannot trigger a repaint
             // with a half-chosen colour.
             if (_mouseButtonDown) return;
 
-            string mode = (gradientPicker.SelectedItem as ComboBoxItem)?.Content as string ?? string.Empty;
+            string mode = (brushTypePicker.SelectedItem as ComboBoxItem)?.Content as string ?? string.Empty;
 
             try
             {
@@ -479,9 +479,9 @@ namespace ColorConfigure
                     // stay visible.
                     case "Image Brush":
                         // Image-only: image sits in gridBG, colour layer is empty.
-                        if (_tempBrush != null)
+                        if (_imageBrush != null)
                         {
-                            gridBG.Background        = _tempBrush;
+                            gridBG.Background        = _imageBrush;
                             gridColor.Background     = null;
                             MainMessageBG.Background = new SolidColorBrush(Colors.Transparent);
                         }
@@ -491,9 +491,9 @@ namespace ColorConfigure
                         // Image in gridBG + solid colour in gridColor.
                         gridColor.Background     = new SolidColorBrush(col);
                         // The colour layer is painted even when no image is loaded.
-                        if (_tempBrush != null)
+                        if (_imageBrush != null)
                         {
-                            gridBG.Background        = _tempBrush;
+                            gridBG.Background        = _imageBrush;
                             MainMessageBG.Background = new SolidColorBrush(Colors.Transparent);
                         }
                         break;
@@ -505,9 +505,9 @@ namespace ColorConfigure
                         iLB.GradientStops.Add(new GradientStop(iLC1, 0));
                         iLB.GradientStops.Add(new GradientStop(iLC2, 1));
                         gridColor.Background     = iLB;
-                        if (_tempBrush != null)
+                        if (_imageBrush != null)
                         {
-                            gridBG.Background        = _tempBrush;
+                            gridBG.Background        = _imageBrush;
                             MainMessageBG.Background = new SolidColorBrush(Colors.Transparent);
                         }
                         break;
@@ -519,9 +519,9 @@ namespace ColorConfigure
                         iRB.GradientStops.Add(new GradientStop(iRC1, 0));
                         iRB.GradientStops.Add(new GradientStop(iRC2, 1));
                         gridColor.Background     = iRB;
-                        if (_tempBrush != null)
+                        if (_imageBrush != null)
                         {
-                            gridBG.Background        = _tempBrush;
+                            gridBG.Background        = _imageBrush;
                             MainMessageBG.Background = new SolidColorBrush(Colors.Transparent);
                         }
                         break;
@@ -549,7 +549,7 @@ namespace ColorConfigure
             // Slider range is 0..1. For example, 0.456 becomes 45.6 and is shown as "46%".
             transparencyText.Text = string.Format(CultureInfo.InvariantCulture, "{0:N0}%", transparencySlider.Value * 100);
             // Opacity is set on the brush object itself. The same ImageBrush is kept in
-            // _tempBrush, so its opacity carries over when the image mode is applied again.
+            // _imageBrush, so its opacity carries over when the image mode is applied again.
             if (gridBG.Background != null)
                 gridBG.Background.Opacity = transparencySlider.Value;
         }
@@ -578,7 +578,7 @@ namespace ColorConfigure
                 if (!string.IsNullOrEmpty(label) && Enum.TryParse(label, out Stretch stretch))
                     brush.Stretch = stretch;
 
-                _tempBrush                  = brush;
+                _imageBrush                  = brush;
                 gridBG.Background            = brush;
                 _imagePathBG                 = open.FileName;
                 MainMessageBG.Background      = new SolidColorBrush(Colors.Transparent);
@@ -598,12 +598,12 @@ namespace ColorConfigure
             gridBG.Background        = null;
             // Resets to the "None" marker, so a later save writes no image path.
             _imagePathBG             = "None";
-            _tempBrush               = null;
+            _imageBrush               = null;
         }
 
         private void BtnSaveBG_Click(object sender, RoutedEventArgs e)
         {
-            string mode = (gradientPicker.SelectedItem as ComboBoxItem)?.Content as string ?? "None";
+            string mode = (brushTypePicker.SelectedItem as ComboBoxItem)?.Content as string ?? "None";
             // Color.ToString gives #AARRGGBB, with alpha, unlike FormatHex's #RRGGBB. For example,
             // opaque red is saved as #FFFF0000.
             string solidHex = (ConvertHtmlColorToBrush(txtColorBG.Text)?.Color ?? colorPickerBG.Color).ToString();
@@ -637,13 +637,12 @@ namespace ColorConfigure
 
             // Maps the combo label to the stored brush-type name; labels not in the map are saved
             // as "None".
-            string chatSrvMode = Defaults.BrushTypeMap.TryGetValue(mode, out var m) ? m : "None";
-            _config.SetColorOption("BrushType", chatSrvMode);
+            string brushType = Defaults.BrushTypeMap.TryGetValue(mode, out var m) ? m : "None";
+            _config.SetColorOption("BrushType", brushType);
 
             // The image path is stored only for mapped names containing "Image", so colour-only
             // modes never keep a stale path.
-            string chatSrvPath = chatSrvMode.Contains("Image", StringComparison.Ordinal) ? imgPath : "None";
-            _config.SetColorOption("ImagePath", chatSrvPath);
+            _config.SetColorOption("ImagePath", brushType.Contains("Image", StringComparison.Ordinal) ? imgPath : "None");
         }
 
         private void SeedBackgroundTab()
@@ -665,11 +664,11 @@ namespace ColorConfigure
                 opacity = val;
             }
 
-            // GradientMap turns the stored name back into a combo label. Setting SelectedValue
-            // here runs GradientPicker_SelectionChanged, and the code below then overwrites its
+            // BrushTypeLabels turns the stored name back into a combo label. Setting SelectedValue
+            // here runs BrushTypePicker_SelectionChanged, and the code below then overwrites its
             // layers.
-            if (!string.IsNullOrEmpty(savedBrushType) && Defaults.GradientMap.TryGetValue(savedBrushType, out var labelMatch))
-                gradientPicker.SelectedValue = labelMatch;
+            if (!string.IsNullOrEmpty(savedBrushType) && Defaults.BrushTypeLabels.TryGetValue(savedBrushType, out var labelMatch))
+                brushTypePicker.SelectedValue = labelMatch;
 
             if (opacity > 0) transparencySlider.Value = opacity;
 
@@ -722,14 +721,14 @@ namespace ColorConfigure
                     // then leaves no image.
                     bi.UriSource = new Uri(picPath, UriKind.Absolute);
                     bi.EndInit();
-                    _tempBrush   = new ImageBrush(bi);
+                    _imageBrush   = new ImageBrush(bi);
                     _imagePathBG = picPath;
                 }
-                catch { _tempBrush = null; /* file path in config missing or unreadable */ }
+                catch { _imageBrush = null; /* file path in config missing or unreadable */ }
             }
             else
             {
-                _tempBrush = null;
+                _imageBrush = null;
             }
 
             // Every layer is cleared first, so a brush type not handled below shows an empty
@@ -777,10 +776,10 @@ namespace ColorConfigure
                 case "ImageLinear":
                 case "ImageRadial":
                     // Image always goes to gridBG — colour mods go to gridColor.
-                    if (_tempBrush != null)
+                    if (_imageBrush != null)
                     {
-                        gridBG.Background = _tempBrush;
-                        // Stretch is reapplied from the raw stored value, because _tempBrush was
+                        gridBG.Background = _imageBrush;
+                        // Stretch is reapplied from the raw stored value, because _imageBrush was
                         // built without it.
                         if (!string.IsNullOrEmpty(savedStretch) && Enum.TryParse(savedStretch, out Stretch storedStretch))
                             try { ((ImageBrush)gridBG.Background!).Stretch = storedStretch; } catch { }
@@ -1045,25 +1044,17 @@ namespace ColorConfigure
                     break;
 
                 case PreviewData.CardType.Whisper:
-                    string whName    = entry.HeaderOrIconKind;
-                    string whMsg    = entry.BodyText;
-                    ui                  = CardBuilder.BuildWhisperCard("dC", "10:40 PM", whMsg, liveHex, liveHex, whName);
+                    ui                  = CardBuilder.BuildWhisperCard("dC", "10:40 PM", entry.BodyText, liveHex, liveHex, entry.HeaderOrIconKind);
                     break;
 
                 case PreviewData.CardType.Pill:
-                    string pillVerb = entry.HeaderOrIconKind;
-                    string pillNm   = entry.BodyText;
-                    string pillRawIconOrColor = entry.IconKindOrPillColor;
-                    ui = CardBuilder.BuildEventPill(pillVerb, pillNm, pillRawIconOrColor, "10:40 PM");
+                    ui = CardBuilder.BuildEventPill(entry.HeaderOrIconKind, entry.BodyText, entry.IconKindOrPillColor, "10:40 PM");
                     break;
 
                 case PreviewData.CardType.Accent:
-                    string evName    = entry.HeaderOrIconKind;
-                    string evMsg    = entry.BodyText;
-                    string evIcon    = entry.IconKindOrPillColor;
                     // The final empty argument is passed as-is; the other text comes from the
                     // PreviewData entry.
-                    ui                  = CardBuilder.BuildAccentCard(evName, evMsg, "10:40 PM", liveHex, evIcon, "");
+                    ui                  = CardBuilder.BuildAccentCard(entry.HeaderOrIconKind, entry.BodyText, "10:40 PM", liveHex, entry.IconKindOrPillColor, "");
                     break;
             }
 
@@ -1108,7 +1099,7 @@ namespace ColorConfigure
             {
                 _config.SetColorOptionsBulk(Defaults.DefaultColorOptions);
                 // Cache is re-read so that the dots and stops below show the values just written.
-                _config.RefreshCache();      // re-sync cache from what we just wrote
+                _config.RefreshCache();
 
                 UpdateDots();
 

@@ -69,10 +69,10 @@ public sealed class ColorConfigureTests : IDisposable
     }
 
     [Fact]
-    public void BrushTypeMapAndGradientMapAreEachOthersInverse()
+    public void BrushTypeMapAndBrushTypeLabelsAreEachOthersInverse()
     {
-        Assert.Equal(Defaults.BrushTypeMap.Count, Defaults.GradientMap.Count);
+        Assert.Equal(Defaults.BrushTypeMap.Count, Defaults.BrushTypeLabels.Count);
         foreach (var (label, stored) in Defaults.BrushTypeMap)
-            Assert.Equal(label, Defaults.GradientMap[stored]);
+            Assert.Equal(label, Defaults.BrushTypeLabels[stored]);
     }
 }

@@ -81,7 +81,7 @@ namespace ColorConfigure.Services
 
             // Ensure <Settings>
             XmlElement settings =
-                (XmlElement?)root["Settings"] ?? (XmlElement)root.AppendChild(_doc.CreateElement("Settings"))!;
+                root["Settings"] ?? (XmlElement)root.AppendChild(_doc.CreateElement("Settings"))!;
 
             // Ensure <General> and <ColorOptions> under Settings
             if (settings["General"] is null)

@@ -162,7 +162,7 @@ namespace ColorConfigure.Services
         /// This is the exact inverse of BrushTypeMap, so both maps must change together or a round
         /// trip loses the selection.
         /// </summary>
-        public static readonly Dictionary<string, string> GradientMap = new()
+        public static readonly Dictionary<string, string> BrushTypeLabels = new()
         {
             ["None"] = "None",
             ["Color"] = "Color",
