@@ -432,7 +432,7 @@ namespace LogCastle.Views
                 
                 _chipPara.Inlines.Add(new Run("  "));
                 
-                AddPackIconInline(_chipPara, kind, "#B8B8B8");
+                AddPackIconInline(_chipPara, kind, ChipIconColor);
                 _chipPara.Inlines.Add(new Run(text));
             }
 
@@ -445,7 +445,7 @@ namespace LogCastle.Views
             // before their icon.
             if (!string.IsNullOrEmpty(IP))
             {
-                AddPackIconInline(_chipPara, PackIconKind.ServerNetwork, "#B8B8B8"); // neutral ip color
+                AddPackIconInline(_chipPara, PackIconKind.ServerNetwork, ChipIconColor); // neutral ip color
                 var hl = new Hyperlink();
                 hl.Inlines.Add(new Run(IP));
                 hl.Foreground = BrushFromHex("#42A5F5");

@@ -143,7 +143,7 @@ public static partial class ChatRenderer
     /// </summary>
     public static FrameworkElement CreateDiscordRelayCard(string userName, string content, string time)
     {
-        var densityBg = LogCastle.Services.DensityProfile.ForCurrent();
+        var density = LogCastle.Services.DensityProfile.ForCurrent();
         // This card has the same surface as the media card. Keep both sets of margins, radius and
         // padding in step so the two look the same.
         var surface = new Border
@@ -169,25 +169,25 @@ public static partial class ChatRenderer
         var headerRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
-            Margin = new Thickness(0, 0, 0, densityBg.AccentHeaderBottomMargin)
+            Margin = new Thickness(0, 0, 0, density.AccentHeaderBottomMargin)
         };
 
         // Discord logo path
         var discordIcon = new System.Windows.Shapes.Path
         {
             Data = System.Windows.Media.Geometry.Parse("M20.317 4.492c-1.53-.69-3.17-1.2-4.885-1.49a.075.075 0 0 0-.079.036c-.21.369-.444.85-.608 1.23a18.566 18.566 0 0 0-5.487 0c-.163-.38-.395-.861-.608-1.23a.077.077 0 0 0-.079-.036c-1.715.29-3.354.8-4.885 1.491a.07.07 0 0 0-.032.027C.533 9.093-.32 13.555.099 17.961a.08.08 0 0 0 .031.055c2.052 1.508 4.041 2.423 5.993 3.029a.078.078 0 0 0 .084-.026c.462-.63.874-1.295 1.226-1.994a.076.076 0 0 0-.041-.106c-.656-.248-1.281-.548-1.878-.892a.077.077 0 0 1-.008-.128c.126-.094.252-.192.372-.291a.074.074 0 0 1 .078-.01c3.927 1.793 8.18 1.793 12.061 0a.074.074 0 0 1 .079.009c.12.099.245.198.372.292a.077.077 0 0 1-.006.127c-.598.344-1.22.645-1.879.892a.077.077 0 0 0-.041.107c.36.698.772 1.362 1.225 1.993a.076.076 0 0 0 .084.028c1.961-.607 3.95-1.522 6.002-3.029a.077.077 0 0 0 .032-.054c.5-5.177-.838-9.674-3.549-13.66a.061.061 0 0 0-.031-.03zM8.02 15.278c-1.182 0-2.157-1.085-2.157-2.419c0-1.333.956-2.419 2.157-2.419c1.21 0 2.176 1.096 2.157 2.42c0 1.333-.956 2.418-2.157 2.418zM15.99 15.278c-1.182 0-2.157-1.085-2.157-2.419c0-1.333.955-2.419 2.157-2.419c1.21 0 2.176 1.096 2.157 2.42c0 1.333-.946 2.418-2.157 2.418z"),
-            Width = densityBg.AccentIconSize,
-            Height = densityBg.AccentIconSize,
+            Width = density.AccentIconSize,
+            Height = density.AccentIconSize,
             Stretch = System.Windows.Media.Stretch.Uniform,
             Fill = BrushFromHex("#5865F2"),
         };
-        headerRow.Children.Add(BuildAccentIconTile(discordIcon, "#5865F2", densityBg));
+        headerRow.Children.Add(BuildAccentIconTile(discordIcon, "#5865F2", density));
 
         var nameTb = new TextBlock
         {
             Text = $"{userName} via Discord",
             FontWeight = FontWeights.Medium,
-            FontSize = densityBg.AccentHeaderFontSize,
+            FontSize = density.AccentHeaderFontSize,
             FontFamily = new FontFamily("Roboto"),
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -197,7 +197,7 @@ public static partial class ChatRenderer
         var timeTb = new TextBlock
         {
             Text = $"  {time}",
-            FontSize = densityBg.AccentTimeFontSize,
+            FontSize = density.AccentTimeFontSize,
             Opacity = 0.5,
             FontFamily = new FontFamily("Roboto"),
             VerticalAlignment = VerticalAlignment.Center,
@@ -208,12 +208,12 @@ public static partial class ChatRenderer
         var bodyText = new TextBlock
         {
             Text = content,
-            FontSize = densityBg.AccentBodyFontSize,
+            FontSize = density.AccentBodyFontSize,
             FontFamily = new FontFamily("Roboto"),
             TextWrapping = TextWrapping.Wrap,
             Opacity = 0.88,
             Visibility = string.IsNullOrEmpty(content) ? Visibility.Collapsed : Visibility.Visible,
-            Margin = new Thickness(densityBg.AccentIconSize <= 11 ? 26 : 30, 0, 0, 0),
+            Margin = new Thickness(density.AccentIconSize <= 11 ? 26 : 30, 0, 0, 0),
         };
         bodyText.SetResourceReference(TextBlock.ForegroundProperty, "MaterialDesignBody");
 

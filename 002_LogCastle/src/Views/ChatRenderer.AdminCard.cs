@@ -49,12 +49,11 @@ public static partial class ChatRenderer
         var contentPanel = new StackPanel { Orientation = Orientation.Vertical };
 
         // Header row: Material icon in tinted tile + title.
-        PackIcon iconEl;
         var headerPanel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
         // A null or unknown icon name falls back to the Lock icon. Parsing is case-sensitive, so a
         // name in the wrong case also falls back.
         var iconKindParsed = Enum.TryParse<PackIconKind>(iconKind, out var ik) ? ik : PackIconKind.Lock;
-        iconEl = new PackIcon
+        var iconEl = new PackIcon
         {
             Kind = iconKindParsed,
             Width = density.AccentIconSize, Height = density.AccentIconSize,
@@ -62,7 +61,7 @@ public static partial class ChatRenderer
         };
         headerPanel.Children.Add(BuildAccentIconTile(iconEl, accentColor, density));
 
-        var titleRun = new TextBlock
+        var titleTb = new TextBlock
         {
             Text = headerText,
             FontWeight = FontWeights.Medium,
@@ -72,9 +71,9 @@ public static partial class ChatRenderer
         };
         // A resource reference, rather than a fixed brush, lets the text follow theme changes at
         // runtime.
-        titleRun.SetResourceReference(TextBlock.ForegroundProperty, "MaterialDesignBody");
+        titleTb.SetResourceReference(TextBlock.ForegroundProperty, "MaterialDesignBody");
 
-        var timeRun = new TextBlock
+        var timeTb = new TextBlock
         {
             Text = $"  {time}",
             FontSize = density.AccentTimeFontSize,
@@ -82,10 +81,10 @@ public static partial class ChatRenderer
             FontFamily = new FontFamily("Roboto"),
             VerticalAlignment = VerticalAlignment.Center
         };
-        timeRun.SetResourceReference(TextBlock.ForegroundProperty, "MaterialDesignBody");
+        timeTb.SetResourceReference(TextBlock.ForegroundProperty, "MaterialDesignBody");
 
-        headerPanel.Children.Add(titleRun);
-        headerPanel.Children.Add(timeRun);
+        headerPanel.Children.Add(titleTb);
+        headerPanel.Children.Add(timeTb);
         contentPanel.Children.Add(headerPanel);
 
         // Inline attribute block aligns under the title. Iconified labels (globe, key, room, account)
@@ -110,51 +109,51 @@ public static partial class ChatRenderer
         ScrollViewer.SetVerticalScrollBarVisibility(detailBlock, ScrollBarVisibility.Disabled);
         ScrollViewer.SetHorizontalScrollBarVisibility(detailBlock, ScrollBarVisibility.Disabled);
 
-        var doc = new Paragraph { Margin = new Thickness(0) };
+        var detailPara = new Paragraph { Margin = new Thickness(0) };
 
         if (!string.IsNullOrEmpty(ip))
         {
-            AddPackIconInline(doc, PackIconKind.Earth, iconLabelColor);
-            var ipRun = new Hyperlink(new Run(ip));
-            ipRun.Foreground = BrushFromHex("#42A5F5");
+            AddPackIconInline(detailPara, PackIconKind.Earth, iconLabelColor);
+            var ipLink = new Hyperlink(new Run(ip));
+            ipLink.Foreground = BrushFromHex("#42A5F5");
             // If the address does not form a valid URI, the constructor throws and NavigateUri
             // stays unset.
-            try { ipRun.NavigateUri = new Uri($"https://www.ipinfo.io/{ip}"); } catch { }
-            ipRun.RequestNavigate += (_, e) =>
+            try { ipLink.NavigateUri = new Uri($"https://www.ipinfo.io/{ip}"); } catch { }
+            ipLink.RequestNavigate += (_, e) =>
             {
                 // Shell execute is needed so the URL opens in the default browser. Launch failures
                 // are swallowed, and the event is always marked handled.
                 try { Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true }); } catch { }
                 e.Handled = true;
             };
-            doc.Inlines.Add(ipRun);
+            detailPara.Inlines.Add(ipLink);
             // The out parameter stays null unless an address was given, so callers must check for
             // null.
-            ipHyperlink = ipRun;
+            ipHyperlink = ipLink;
         }
         if (!string.IsNullOrEmpty(key))
         {
             // Each optional field carries its own two-space lead. When the address is empty, the
             // first field shown also starts with these spaces.
-            doc.Inlines.Add(new Run("  "));
-            AddPackIconInline(doc, PackIconKind.Key, iconLabelColor);
-            doc.Inlines.Add(new Run(key));
+            detailPara.Inlines.Add(new Run("  "));
+            AddPackIconInline(detailPara, PackIconKind.Key, iconLabelColor);
+            detailPara.Inlines.Add(new Run(key));
         }
         if (!string.IsNullOrEmpty(room))
         {
-            doc.Inlines.Add(new Run("  "));
-            AddPackIconInline(doc, PackIconKind.RayStart, iconLabelColor);
-            doc.Inlines.Add(new Run(room));
+            detailPara.Inlines.Add(new Run("  "));
+            AddPackIconInline(detailPara, PackIconKind.RayStart, iconLabelColor);
+            detailPara.Inlines.Add(new Run(room));
         }
         if (!string.IsNullOrEmpty(detail))
         {
-            doc.Inlines.Add(new Run("  "));
-            AddPackIconInline(doc, PackIconKind.AccountSupervisorCircle, iconLabelColor);
-            doc.Inlines.Add(new Run(detail));
+            detailPara.Inlines.Add(new Run("  "));
+            AddPackIconInline(detailPara, PackIconKind.AccountSupervisorCircle, iconLabelColor);
+            detailPara.Inlines.Add(new Run(detail));
         }
 
         var detailDoc = new FlowDocument { PagePadding = new Thickness(0) };
-        detailDoc.Blocks.Add(doc);
+        detailDoc.Blocks.Add(detailPara);
         detailBlock.Document = detailDoc;
 
         contentPanel.Children.Add(detailBlock);

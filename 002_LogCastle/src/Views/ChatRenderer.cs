@@ -198,16 +198,16 @@ public static partial class ChatRenderer
     {
         if (string.IsNullOrEmpty(msg.UserName)) return;
         // Cards added while the tab is loading are not animated.
-        var isL = App.State.TabLoadingState.TryGetValue(uid, out var ld) && ld;
-        var card = BurstPillService.CreateEventPill(msg.UserName + " signed off", "AccountOff", "#1A808080", msg.TimestampStripped, cfg.CardAnimations && !isL);
+        var isLoading = App.State.TabLoadingState.TryGetValue(uid, out var ld) && ld;
+        var card = BurstPillService.CreateEventPill(msg.UserName + " signed off", "AccountOff", "#1A808080", msg.TimestampStripped, cfg.CardAnimations && !isLoading);
         AddToModernListBox(uid, card, "icChat0a", "svChat0a", "MainMessage0a");
     }
 
     static void RenderSignOnPill(string uid, ParsedMessage msg, LogCastleConfig cfg)
     {
         if (string.IsNullOrEmpty(msg.UserName)) return;
-        var isL = App.State.TabLoadingState.TryGetValue(uid, out var ld) && ld;
-        var card = BurstPillService.CreateEventPill(msg.UserName + " signed on", "AccountArrowRight", "#1A8FB870", msg.TimestampStripped, cfg.CardAnimations && !isL);
+        var isLoading = App.State.TabLoadingState.TryGetValue(uid, out var ld) && ld;
+        var card = BurstPillService.CreateEventPill(msg.UserName + " signed on", "AccountArrowRight", "#1A8FB870", msg.TimestampStripped, cfg.CardAnimations && !isLoading);
         AddToModernListBox(uid, card, "icChat0a", "svChat0a", "MainMessage0a");
     }
 
@@ -216,8 +216,8 @@ public static partial class ChatRenderer
     static void RenderChatAccent(string uid, ParsedMessage msg, LogCastleConfig cfg,
                                   string header, string body, string accentColor, string iconKind)
     {
-        var isL    = App.State.TabLoadingState.TryGetValue(uid, out var ld) && ld;
-        var animate = cfg.CardAnimations && !isL;
+        var isLoading = App.State.TabLoadingState.TryGetValue(uid, out var ld) && ld;
+        var animate = cfg.CardAnimations && !isLoading;
         // The last text is the plain-text form. For example, "10:01  [Page]" when the body is
         // empty, or "10:01  [Page] hello" otherwise.
         var card = CreateInlineAccentCard(header, body, msg.TimestampStripped, accentColor, iconKind,
@@ -234,8 +234,8 @@ public static partial class ChatRenderer
                                      string iconKind,
                                      bool incrementBadge)
     {
-        var isL    = state.TabLoadingState.TryGetValue(uid, out var ld) && ld;
-        var animate = cfg.CardAnimations && !isL;
+        var isLoading = state.TabLoadingState.TryGetValue(uid, out var ld) && ld;
+        var animate = cfg.CardAnimations && !isLoading;
         var card = CreateInlineAccentCard(header, body, msg.TimestampStripped, accentColor, iconKind,
                                           string.IsNullOrEmpty(body) ? msg.TimestampStripped + "  [" + header + "]"
                                                                      : $"{msg.TimestampStripped}  [{header}] {body}", false, animate);

@@ -34,7 +34,7 @@ public static class HolidayEasterEggs
         var first     = new DateTime(year, 11, 1);
         // Adding 7 before % 7 keeps the result 0–6; e.g. Nov 1 on a Friday gives (4-5+7)%7 = 6, so
         // Nov 7.
-        var firstThu  = (int)(DayOfWeek.Thursday - first.DayOfWeek + 7) % 7;
+        var firstThu  = (DayOfWeek.Thursday - first.DayOfWeek + 7) % 7;
         return first.AddDays(firstThu).AddDays(7 * 3); // 1st Thursday + 3 weeks = 4th Thursday (US fixed holiday)
     }
 }

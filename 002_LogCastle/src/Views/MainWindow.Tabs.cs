@@ -53,7 +53,7 @@ public partial class MainWindow
     /// Runs the scrolls to the bottom that were queued for the newly selected tab while it was in
     /// the background (keys "uid:elementName").
     /// </summary>
-    private void OnServerTabSelectionChanging(object sender, SelectionChangedEventArgs e)
+    private void OnServerTabSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // Selection changes inside a tab (its panes and lists) bubble up to here as well.
         if (!ReferenceEquals(e.OriginalSource, sender)) return;

@@ -65,7 +65,7 @@ namespace LogCastle.Views
         // ====================== Emoticon post-render reflow ======================
         private EmoticonService _emoticonService;
 
-        // ====================== Consolidated tab/color/settings pipeline ======================
+        // ====================== Admin summary tree (left drawer) ======================
         private AdminTreeService _adminTreeService;
 
         private readonly System.Windows.Threading.DispatcherTimer _colorSaveTimer;
@@ -188,7 +188,7 @@ namespace LogCastle.Views
 
             // Tick-shaped periodic work — burst-state sweep. The midnight rollover timer is owned by MidnightRolloverService now.
             _burstStateSweep = _state.Ticks.Register(System.TimeSpan.FromSeconds(30), SweepStaleBurstState, "MainWindow.BurstStateSweep");
-            ((Selector)tabControl).SelectionChanged += OnServerTabSelectionChanging;
+            tabControl.SelectionChanged += OnServerTabSelectionChanged;
 
             // Any failure opening the sound is swallowed; the window still loads and keyword
             // alerts just stay silent.
@@ -247,9 +247,9 @@ namespace LogCastle.Views
             WireEmotePicker();
             WireGifPicker();
             ApplyLocalization();
-            if (FindName("txtReleaseChip") is TextBlock repo)
+            if (FindName("txtReleaseChip") is TextBlock releaseChip)
             {
-                repo.Text = _state.IsBetaRelease
+                releaseChip.Text = _state.IsBetaRelease
                     ? App.Loc.Get("BetaRelease", "BETA RELEASE")
                     : App.Loc.Get("PublicRelease", "PUBLIC RELEASE");
             }
@@ -341,7 +341,7 @@ namespace LogCastle.Views
 
             // Every bail-out below leaves e.Handled false, so the wheel scrolls normally when no
             // log view applies.
-            var uc = _tabManager.GetUserControl(uid) as FrameworkElement;
+            var uc = _tabManager.GetUserControl(uid);
             if (uc == null)
             {
                 return;

@@ -120,10 +120,10 @@ public sealed class OnboardingWizard
         _currentStep = step;
 
         // Switch content step using MaterialDesign Transition.SelectedIndex
-        var panel = _window.FindName("WizardTransitioner");
+        var transitioner = _window.FindName("WizardTransitioner");
         // Set by property name through reflection. Null is ignored, and an object with no
         // SelectedIndex property is left unchanged.
-        SetTransitionerIndex(panel, step);
+        SetTransitionerIndex(transitioner, step);
 
         var stepLabel = _window.FindName("WizardStepLabel") as TextBlock;
         // The label is 1-based: step 0 shows "Step 1 of 8".

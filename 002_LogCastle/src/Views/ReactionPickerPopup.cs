@@ -121,13 +121,12 @@ public sealed class ReactionPickerPopup
             btn.Style = null;
             btn.MouseEnter += (_, _) => btn.SetResourceReference(Control.BackgroundProperty, "MaterialDesign.Brush.Card.Background");
             btn.MouseLeave += (_, _) => btn.Background = WmBrushes.Transparent;
-            var capturedShortcode = sc;
             btn.Click += (_, _) =>
             {
                 // The popup closes before the callback runs, so it is already gone whatever
                 // onSelected does.
                 _popup.IsOpen = false;
-                onSelected(capturedShortcode);
+                onSelected(sc);
             };
             wrap.Children.Add(btn);
         }

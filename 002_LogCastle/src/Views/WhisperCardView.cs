@@ -243,7 +243,7 @@ namespace LogCastle.Views
  {
  if (!IsLoaded) return;
  // Events from a data object this card no longer shows are ignored.
- if (!ReferenceEquals(_boundData, (WhisperCardData)sender)) return;
+ if (!ReferenceEquals(_boundData, sender)) return;
 
  var data = (WhisperCardData)sender;
  switch (ev.PropertyName)
