@@ -64,9 +64,9 @@ public sealed partial class LogSearchService
         if (SelectedView() is not { } uc) return false;
         var msg = LogParser.Parse(hit.Line);
         var needle = !string.IsNullOrEmpty(msg?.Body) ? msg.Body : hit.Line.Trim();
-        foreach (var (tab, list, rtbName) in s_panes)
+        foreach (var (tabName, listName, rtbName) in s_panes)
         {
-            if (uc.FindName(list) is ListBox lb)
+            if (uc.FindName(listName) is ListBox lb)
             {
                 foreach (var item in lb.Items)
                 {
@@ -74,7 +74,7 @@ public sealed partial class LogSearchService
                         ? c.MessageHash == msg.MessageHash
                         : TextOf(item).Contains(needle, StringComparison.OrdinalIgnoreCase);
                     if (!match) continue;
-                    SelectPane(uc, tab);
+                    SelectPane(uc, tabName);
                     lb.SelectedItem = item;
                     lb.ScrollIntoView(item);
                     return true;
@@ -85,7 +85,7 @@ public sealed partial class LogSearchService
                 foreach (var block in rtb.Document.Blocks)
                 {
                     if (!TextOf(block).Contains(needle, StringComparison.OrdinalIgnoreCase)) continue;
-                    SelectPane(uc, tab);
+                    SelectPane(uc, tabName);
                     block.BringIntoView();
                     return true;
                 }

@@ -43,5 +43,5 @@ public sealed class MirrorBadgeEntry
     public required DoubleAnimation ScalePulse { get; init; }
     public required DoubleAnimation DotFadeOut { get; init; }
     public required DoubleAnimation DotFadeIn { get; init; }
-    public required TextBlock Txt { get; init; }
+    public required TextBlock CountText { get; init; }
 }

@@ -75,12 +75,12 @@ public sealed class ThreadCollapseService
     }
 
     /// <summary>
-    /// Walk RepliesByChildHash once and produce child → (parentHash, parentLocalName)
+    /// Walk RepliesByChildHash once and produce child → (parentHash, replierName)
     /// for every child whose parent thread has at least <paramref name="threshold"/>
     /// second-level replies. Snapshot is taken under per-list locks so a concurrent
     /// write doesn't trip "Collection was modified" mid-enumeration.
     /// </summary>
-    private Dictionary<string, (string ParentHash, string ParentLocal)> BuildChildToParentMap(int threshold)
+    private Dictionary<string, (string ParentHash, string ReplierName)> BuildChildToParentMap(int threshold)
     {
         var byChild = _state.RepliesByChildHash;
         var map = new Dictionary<string, (string, string)>(byChild.Count);
@@ -106,7 +106,7 @@ public sealed class ThreadCollapseService
             // child's entries.
             lock (parentList) { count = parentList.Count; }
             if (count < threshold) continue;
-            // The parent's local name is taken from the newest entry. It must match the card's
+            // The replier's name is taken from the newest entry. It must match the card's
             // UserName exactly, case included, before the card is hidden.
             map[childHash] = (latest.ParentHash, latest.PalaceName);
         }
@@ -116,13 +116,13 @@ public sealed class ThreadCollapseService
     public void RefreshAllTabs()
     {
         var cfg = _settings.Config;
-        bool mdActive = cfg.SyncEnabled && cfg.ThreadCollapseEnabled;
+        bool collapseActive = cfg.SyncEnabled && cfg.ThreadCollapseEnabled;
         // No work to do if we're disabled and there's no lingering collapse state
         // or hidden card to clear. Keeps the 1-Hz tick nearly free for the default config.
-        if (!mdActive && !_anyCollapsed && _state.ThreadCollapseExpanded.IsEmpty) return;
+        if (!collapseActive && !_anyCollapsed && _state.ThreadCollapseExpanded.IsEmpty) return;
 
         // Build the child→parent map once per pass instead of per card, per tab.
-        var childToParent = mdActive ? BuildChildToParentMap(cfg.ThreadCollapseThreshold) : new();
+        var childToParent = collapseActive ? BuildChildToParentMap(cfg.ThreadCollapseThreshold) : new();
 
         TabManager? tm = ChatRenderer.TabManager;
         if (tm == null) return;
@@ -148,9 +148,9 @@ public sealed class ThreadCollapseService
                 // Cards start out Visible, so a card that no longer meets every condition is shown
                 // again on the next pass.
                 Visibility desired = Visibility.Visible;
-                if (mdActive
+                if (collapseActive
                     && childToParent.TryGetValue(childHash, out var parentInfo)
-                    && string.Equals(parentInfo.ParentLocal, card.UserName, StringComparison.Ordinal))
+                    && string.Equals(parentInfo.ReplierName, card.UserName, StringComparison.Ordinal))
                 {
                     // Collapsed state respects per-parent expansion: if the user has
                     // expanded this parent, leave the bubbles visible.

@@ -15,14 +15,14 @@ public sealed class TranslationWhitelist
 
     public void Configure(IEnumerable<string> words, IEnumerable<string> phrases, IEnumerable<string> users)
     {
-        var wArr = words.Where(w => !string.IsNullOrWhiteSpace(w)).Select(w => Regex.Escape(w.Trim())).ToArray();
-        if (wArr.Length == 0) { _wordRegex = null; }
+        var escapedWords = words.Where(w => !string.IsNullOrWhiteSpace(w)).Select(w => Regex.Escape(w.Trim())).ToArray();
+        if (escapedWords.Length == 0) { _wordRegex = null; }
         else
         {
             // Words are escaped, so "c++" matches literally; with no word character right before
             // or after, "hi" matches "Hi there" but not "this", and "c++" matches "c++ rocks"
             // (\b would want a word character after the "+").
-            var pattern = @"(?<!\w)(" + string.Join("|", wArr) + @")(?!\w)";
+            var pattern = @"(?<!\w)(" + string.Join("|", escapedWords) + @")(?!\w)";
             _wordRegex = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);
         }
         _phrases = phrases.Where(p => !string.IsNullOrWhiteSpace(p))

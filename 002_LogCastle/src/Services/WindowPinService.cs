@@ -15,7 +15,7 @@ namespace LogCastle.Services;
 public sealed class WindowPinService : IDisposable
 {
     // SWP_NOSIZE | SWP_NOMOVE, and SWP_NOACTIVATE so that pinning never takes focus from the client.
-    private const uint SWP_NOSIZE_NOMOVE = 0x0013;
+    private const uint SWP_NOSIZE_NOMOVE_NOACTIVATE = 0x0013;
 
     private readonly Window _window;
     private readonly AppState _state;
@@ -87,7 +87,7 @@ public sealed class WindowPinService : IDisposable
             var hwnd = new WindowInteropHelper(_window).Handle;
             if (hwnd != IntPtr.Zero)
                 Win32Interop.SetWindowPos(hwnd, Win32Interop.HWND_NOTOPMOST, 0, 0, 0, 0,
-                    SWP_NOSIZE_NOMOVE);
+                    SWP_NOSIZE_NOMOVE_NOACTIVATE);
         }
         catch { }
     }
@@ -106,7 +106,7 @@ public sealed class WindowPinService : IDisposable
                 var hwnd = new WindowInteropHelper(_window).Handle;
                 if (hwnd != IntPtr.Zero)
                     Win32Interop.SetWindowPos(hwnd, Win32Interop.HWND_TOPMOST, 0, 0, 0, 0,
-                        SWP_NOSIZE_NOMOVE);
+                        SWP_NOSIZE_NOMOVE_NOACTIVATE);
             }
         }
         catch { }
@@ -140,7 +140,7 @@ public sealed class WindowPinService : IDisposable
                 if (hwnd == IntPtr.Zero) new WindowInteropHelper(_window).EnsureHandle();
                 if ((hwnd = new WindowInteropHelper(_window).Handle) != IntPtr.Zero)
                     Win32Interop.SetWindowPos(hwnd, Win32Interop.HWND_TOPMOST, 0, 0, 0, 0,
-                        SWP_NOSIZE_NOMOVE);
+                        SWP_NOSIZE_NOMOVE_NOACTIVATE);
             }
         }
         catch { }
@@ -159,7 +159,7 @@ public sealed class WindowPinService : IDisposable
             var lcHwnd = new WindowInteropHelper(_window).Handle;
             if (lcHwnd == IntPtr.Zero) return;
 
-            uint swpFlags = SWP_NOSIZE_NOMOVE;
+            uint swpFlags = SWP_NOSIZE_NOMOVE_NOACTIVATE;
 
             switch (ClassifyPid(fgPid))
             {
@@ -235,13 +235,13 @@ public sealed class WindowPinService : IDisposable
                 if (ownsFg && !isTopmostStyle)
                 {
                     Win32Interop.SetWindowPos(selfHwnd, Win32Interop.HWND_TOPMOST, 0, 0, 0, 0,
-                        SWP_NOSIZE_NOMOVE);
+                        SWP_NOSIZE_NOMOVE_NOACTIVATE);
                 }
                 else if (!ownsFg && isTopmostStyle)
                 {
                     _palaceWasActive = false;
                     Win32Interop.SetWindowPos(selfHwnd, Win32Interop.HWND_NOTOPMOST, 0, 0, 0, 0,
-                        SWP_NOSIZE_NOMOVE);
+                        SWP_NOSIZE_NOMOVE_NOACTIVATE);
                 }
             }
         }
@@ -323,13 +323,13 @@ public sealed class WindowPinService : IDisposable
         // server is set. Pair binds the new palace name to the existing user account.
         var cfg = App.Settings?.Config;
         if (cfg is null || !cfg.SyncEnabled) return;
-        var id = App.Identity;
-        var profile = App.Sync;
-        if (id is null || profile is null || !id.HasIdentity) return;
+        var identity = App.Identity;
+        var sync = App.Sync;
+        if (identity is null || sync is null || !identity.HasIdentity) return;
 
         // Active server is the currently-selected tab's header.
-        var tc = (_window.FindName("tabControl") as TabControl)?.SelectedItem as TabItem;
-        var serverName = tc?.Header as string;
+        var selectedTab = (_window.FindName("tabControl") as TabControl)?.SelectedItem as TabItem;
+        var serverName = selectedTab?.Header as string;
         if (string.IsNullOrEmpty(serverName)) return;
 
         // Skip if pairing is already in place for this exact name on this server.
@@ -345,7 +345,7 @@ public sealed class WindowPinService : IDisposable
         {
             try
             {
-                var r = await profile.PairAsync(serverName, newPalaceName);
+                var r = await sync.PairAsync(serverName, newPalaceName);
                 if (r.Ok)
                 {
                     _state.MyActivePairings[serverName] = newPalaceName;

@@ -430,8 +430,8 @@ public static partial class ChatRenderer
     {
         if (IsWhisperPaneShown(window, uid)) return;
         if (TabManager?.GetUserControl(uid) is not { } uc || GetBadge(uid, uc, badgeElementName) is not { } badge) return;
-        int.TryParse(badge.Txt.Text, out var count);
-        badge.Txt.Text = (count + amount).ToString();
+        int.TryParse(badge.CountText.Text, out var count);
+        badge.CountText.Text = (count + amount).ToString();
         // The badge pops in when it appears and pulses on each later whisper.
         var scale = badge.Diamond.Visibility == Visibility.Visible ? badge.ScalePulse : badge.PopAnim;
         badge.Diamond.Visibility = Visibility.Visible;
@@ -445,7 +445,7 @@ public static partial class ChatRenderer
     internal static void ClearBadge(UserControl uc, string badgeElementName)
     {
         if ((uc.FindName(badgeElementName) as Border)?.Tag is not MirrorBadgeEntry badge) return;
-        badge.Txt.Text = "0";
+        badge.CountText.Text = "0";
         badge.Diamond.Visibility = Visibility.Collapsed;
         badge.Dot.BeginAnimation(UIElement.OpacityProperty, badge.DotFadeOut);
     }
@@ -477,7 +477,7 @@ public static partial class ChatRenderer
             Diamond = diamond,
             DiamondScale = scale,
             GlowEffect = glow,
-            Txt = txt,
+            CountText = txt,
             PopAnim = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(220)) { EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut } },
             ScalePulse = new DoubleAnimation(1.3, 1, TimeSpan.FromMilliseconds(260)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } },
             GlowAnim = new DoubleAnimation(0.9, 0, TimeSpan.FromMilliseconds(900)),
